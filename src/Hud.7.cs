@@ -1,0 +1,7 @@
+#nullable enable
+
+namespace SpatialHud;
+
+internal sealed partial class Hud
+{
+}
