@@ -81,8 +81,9 @@ internal static class Alerts
         var size_ = P.TextWidth(u, 12 * s);
 
         var px = 12 * s * P.TextScale;
-        // PushDown is in unscaled pixels, added after cursorY has been scaled.
-        var center = new Vector2(vp.Pos.X + vp.Size.X * 0.5f, vp.Pos.Y + cursorY * s + PushDown);
+        // PushDown is in unscaled pixels, added after cursorY has been scaled; Floor, a screen y
+        // (the HUD's glance line), moves every line down by its depth into the viewport.
+        var center = new Vector2(vp.Pos.X + vp.Size.X * 0.5f, vp.Pos.Y + cursorY * s + PushDown + System.MathF.Max(0, Floor - vp.Pos.Y));
         var side = 10 * s;
         var lineLen = 34 * s;
         P.Text(center, u, tone, alpha, 12 * s, 0.5f);

@@ -617,7 +617,7 @@ internal sealed partial class Hud
             (Chrome.Ctl.Close, "bar:close:nav", "CLOSE", () => SetState("nav", 2), null),
             (Chrome.Ctl.Minimize, "bar:min:nav", "MINIMIZE", () => SetState("nav", 1), null),
             (Chrome.Ctl.Scale, "btn:scale", "SCALE", null, NavScale),
-            (Chrome.Ctl.Fader, "btn:fade", "OPACITY " + MathF.Round(Settings.NavBacking * 100f).ToString("0", CultureInfo.InvariantCulture) + "%", null, NavFade),
+            (Chrome.Ctl.Fade, "btn:fade", "OPACITY " + MathF.Round(Settings.NavBacking * 100f).ToString("0", CultureInfo.InvariantCulture) + "%", null, NavFade),
         };
         foreach ((Chrome.Ctl Ctl, string Id, string Tip, Action Act, Action<Vector2> Drag) control in controls)
         {

@@ -12,12 +12,12 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Numerics;
 using System.Reflection;
-using Brutal.Glfw;
+using Brutal.GlfwApi;
 using Brutal.Numerics;
-using Brutal.ImGui;
+using Brutal.ImGuiApi;
 using KSA;
 using StarMap.API;
-using static Brutal.ImGui.ImGui;
+using static Brutal.ImGuiApi.ImGui;
 using DColor = Brutal.Numerics.double3;
 
 namespace SpatialHud;
@@ -41,8 +41,8 @@ internal sealed partial class Hud
     // ---- the panels ----
     private double _bank = double.NaN;
     private bool _snapArmed = true;
-    private readonly Dictionary<string, (Vector2 pos, Vector2 size)> _boxes = [];
-    private readonly Dictionary<string, (Vector2 pos, Vector2 size)> _boxNow = [];
+    private readonly Dictionary<string, (Vector2 Min, Vector2 Max)> _boxes = [];
+    private readonly Dictionary<string, (Vector2 Min, Vector2 Max)> _boxNow = [];
     /// <summary>
     /// Starts at -1e9, far below any real reading of this value.
     /// </summary>
@@ -84,8 +84,8 @@ internal sealed partial class Hud
     // ---- crew ----
     readonly List<(KittenRosterEntryData card, IVASeat seat, KittenEva eva)> _crew = [];
 
-    private readonly Dictionary<string, (Vector2 pos, Vector2 size)> _frames = [];
-    private readonly Dictionary<string, (Vector2 pos, Vector2 size)> _lastFrames = [];
+    private readonly Dictionary<string, (Vector2 Min, Vector2 Max)> _frames = [];
+    private readonly Dictionary<string, (Vector2 Min, Vector2 Max)> _lastFrames = [];
     private readonly HashSet<string> _refresh = [];
     private readonly List<PanelMenu.Entry> _menuList = [];
 
@@ -214,7 +214,7 @@ internal sealed partial class Hud
         // background.
         _p.Disc(at, 3.4f * a.dot, Pen.Shadow, 0.8f);
         _p.Disc(at, 2.4f * a.dot, col);
-        if (a.names) _p.Text(at + new Vector2(0, -9 * a.s), name, col, sz: 8.5f * a.s, anchor: 0.5f);
+        if (a.names) _p.Text(at + new Vector2(0, -9 * a.s), name, col, size: 8.5f * a.s, align: 0.5f);
     }
 
     void DrawPoint(DColor dir, double r, string name, ref BallView a)
@@ -226,7 +226,7 @@ internal sealed partial class Hud
         _p.Circle(at, 3.2f * a.dot, r < a.air ? Warn : Ink, 0.9f);
         // The label sits 9 scaled units out from `a.cb` along the point's direction; the floor of
         // 1 avoids dividing by zero at `a.cb` itself.
-        if (a.names) _p.Text(at + (at - a.cb) * (9 * a.s / MathF.Max(1, (at - a.cb).Length())), name, Dim, sz: 8.5f * a.s, anchor: 0.5f);
+        if (a.names) _p.Text(at + (at - a.cb) * (9 * a.s / MathF.Max(1, (at - a.cb).Length())), name, Dim, size: 8.5f * a.s, align: 0.5f);
     }
 
     /// <summary>
@@ -365,7 +365,7 @@ internal sealed partial class Hud
     /// Maps panel keys to a kind and a caption with ordinal matching; it also has "top", which
     /// `PlateKeys` lacks.
     /// </summary>
-    static readonly Dictionary<string, (string kind, string key)> PanelInfo = new(StringComparer.Ordinal)
+    static readonly Dictionary<string, (string Name, string Label)> PanelInfo = new(StringComparer.Ordinal)
     {
         ["nav"] = ("navball", "NAVBALL"), ["top"] = ("strip", "AIR DATA"),
         ["tl"] = ("time", "TIME"), ["tr"] = ("events", "EVENTS"),
@@ -390,11 +390,11 @@ internal sealed partial class Hud
         // The tick spans ±tall, scaled by `_ts`; the number sits tall+8 below the centre and the
         // name tall+9 above.
         _p.Line(new Vector2(x, y - tall * _ts), new Vector2(x, y + tall * _ts), c, 1f, 1.2f);
-        _p.Text(new Vector2(x, y + (tall + 8) * _ts), num, c, sz: 9.5f * _ts, anchor: 0.5f);
+        _p.Text(new Vector2(x, y + (tall + 8) * _ts), num, c, size: 9.5f * _ts, align: 0.5f);
         // A `nameShift` of 1 moves the name 3 scaled units right and changes its anchor from 0.5
         // to 0.
         if (bar.named && name.Length > 0)
-            _p.Text(new Vector2(x + nameShift * 3 * _ts, y - (tall + 9) * _ts), name, c, sz: 9.5f * _ts, anchor: 0.5f - nameShift * 0.5f);
+            _p.Text(new Vector2(x + nameShift * 3 * _ts, y - (tall + 9) * _ts), name, c, size: 9.5f * _ts, align: 0.5f - nameShift * 0.5f);
     }
 
     /// <summary>
@@ -448,8 +448,8 @@ internal sealed partial class Hud
     {
         // The value is left-anchored at `x0`, and the optional name is right-anchored at `xr` in
         // smaller dim text.
-        _p.Text(col0.at + new Vector2(col0.x0, yy * col0.s), value, col, sz: size * col0.s, anchor: 0);
-        if (col0.names) _p.Text(col0.at + new Vector2(col0.xr, yy * col0.s), name, Dim, sz: 8.5f * col0.s, anchor: 1);
+        _p.Text(col0.at + new Vector2(col0.x0, yy * col0.s), value, col, size: size * col0.s, align: 0);
+        if (col0.names) _p.Text(col0.at + new Vector2(col0.xr, yy * col0.s), name, Dim, size: 8.5f * col0.s, align: 1);
     }
 
     Vector2 Flat(DColor d, ref SideColumn side) =>
@@ -457,9 +457,9 @@ internal sealed partial class Hud
 
     void SideRow(float yy, string value, Rgb col, string name, ref SideColumn side, float size = 11.5f)
     {
-        _p.Text(side.at + new Vector2(side.x0, yy * side.s), value, col, sz: size * side.s, anchor: 0);
+        _p.Text(side.at + new Vector2(side.x0, yy * side.s), value, col, size: size * side.s, align: 0);
         // Unlike `InfoRow`, the name drops 13 units below the value row.
-        if (side.names) _p.Text(side.at + new Vector2(side.xr, (yy + 13) * side.s), name, Dim, sz: 8f * side.s, anchor: 1);
+        if (side.names) _p.Text(side.at + new Vector2(side.xr, (yy + 13) * side.s), name, Dim, size: 8f * side.s, align: 1);
     }
 
     /// <summary>

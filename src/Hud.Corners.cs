@@ -7,7 +7,10 @@
  * _ts back to _ts0 in a finally block. Tank, TankFor, Update and IconFor are small helpers that
  * keep per-tank readings and pick staging icons.
  */
+using System;
+using System.Collections.Generic;
 using System.Globalization;
+using System.Linq;
 using System.Numerics;
 using Brutal.GlfwApi;
 using Brutal.ImGuiApi;
@@ -204,7 +207,7 @@ internal sealed partial class Hud
             // below that it shows up to two decimals (0.5 gives "0.5x").
             var sx = speed >= 10 ? speed.ToString("N0", CultureInfo.InvariantCulture) + "x" : speed.ToString("0.##", CultureInfo.InvariantCulture) + "x";
             end = centre.X + r + 5 * _ts;
-            end += _p.Text(new Vector2(end, at.Y), sx, ratio ? Ink : Dim, ftPt: 12f * _ts) + 12 * _ts;
+            end += _p.Text(new Vector2(end, at.Y), sx, ratio ? Ink : Dim, size: 12f * _ts) + 12 * _ts;
             // A faint divider separates the clock from the crew box only while a crew box exists.
             if (Alerts.CrewBox is not null)
                 _p.Line(new Vector2(end, at.Y - 9 * _ts), new Vector2(end, at.Y + 9 * _ts), Ink, 0.25f, 0f);
@@ -292,26 +295,29 @@ internal sealed partial class Hud
                 var limiter = 0.90 * gMax;
                 var peak = struc.PeakGLoad;
                 var top = gMax * 1.08;
+                var bar = new Scale { bx = bx, len = len, named = named };
+                var scaleTop = new ScaleTop { top = top };
+                float EndX(double g) => LinearX(g, ref bar, ref scaleTop);
                 // For example, with gMax = 10 the limiter is 9 and the warning starts at 9.7, so a
                 // reading of 9.5 is drawn in Nose.
                 var mark = gUsed >= gMax * 0.97 ? Warn : gUsed >= limiter ? Nose : Ink;
                 var my = _aBL.Y - MeterGY * _ts;
                 // One decimal below 10 g, whole numbers from 10 g up.
-                var nw = _p.Text(new(left, my), gUsed.ToString(gUsed < 10 ? "F1" : "F0", CultureInfo.InvariantCulture), mark, ftPt: 12f * _ts);
-                _p.Text(new(left + nw + 4 * _ts, my), "g", Dim, ftPt: 10.5f * _ts);
+                var nw = _p.Text(new(left, my), gUsed.ToString(gUsed < 10 ? "F1" : "F0", CultureInfo.InvariantCulture), mark, size: 12f * _ts);
+                _p.Text(new(left + nw + 4 * _ts, my), "g", Dim, size: 10.5f * _ts);
                 _p.Line(new(bx, my), new(bx + len, my), Dim, 0.6f, 0f);
                 // The filled bar is drawn only once the reading passes 0.01 g, so a near-zero
                 // reading leaves just the rail.
                 if (gUsed > 0.01) _p.Line(new(bx, my), new(EndX(gUsed), my), mark, 1f, 2.2f);
                 _p.Line(new(bx, my - 4 * _ts), new(bx, my + 4 * _ts), Dim, 0.8f);
-                Tick(EndX(1), my, Dim, 3, "1", "", 0f);
-                Tick(EndX(limiter), my, Nose, 5, limiter.ToString("F0", CultureInfo.InvariantCulture), "LIMITER", -1f);
-                Tick(EndX(gMax), my, Warn, 6, gMax.ToString("F0", CultureInfo.InvariantCulture), "MAX", 1f);
+                Tick(EndX(1), my, Dim, 3, "1", "", ref bar, 0f);
+                Tick(EndX(limiter), my, Nose, 5, limiter.ToString("F0", CultureInfo.InvariantCulture), "LIMITER", ref bar, -1f);
+                Tick(EndX(gMax), my, Warn, 6, gMax.ToString("F0", CultureInfo.InvariantCulture), "MAX", ref bar, 1f);
                 // The peak caret shows only after a peak above 0.05 g has been recorded.
                 if (peak > 0.05 && double.IsFinite(peak))
                 {
                     Caret(EndX(peak), my);
-                    if (named) _p.Text(new(left, my + 16 * _ts), "PEAK " + peak.ToString("F1", CultureInfo.InvariantCulture), Dim, ftPt: 9.5f * _ts);
+                    if (named) _p.Text(new(left, my + 16 * _ts), "PEAK " + peak.ToString("F1", CultureInfo.InvariantCulture), Dim, size: 9.5f * _ts);
                 }
             }
             // Dose-rate tape, laid out like the g tape above.
@@ -322,23 +328,25 @@ internal sealed partial class Hud
                 var sev = _doseMsvH < 0.1 ? 0 : _doseMsvH < 1 ? 1 : _doseMsvH < 10 ? 2 : 3;
                 var mark = sev switch { 0 => Ink, 1 => Charge, 2 => Nose, _ => Warn };
                 var ry = _aBL.Y - MeterRadY * _ts;
+                var bar = new Scale { bx = bx, len = len, named = named };
+                float DoseX(double d) => LogX(d, ref bar);
                 // Fewer decimals as the rate grows: 0.053 shows "0.05", 3.27 shows "3.3" and 42.6
                 // shows "43".
                 var text = _doseMsvH < 1 ? _doseMsvH.ToString("F2", CultureInfo.InvariantCulture)
                          : _doseMsvH < 10 ? _doseMsvH.ToString("F1", CultureInfo.InvariantCulture) : _doseMsvH.ToString("F0", CultureInfo.InvariantCulture);
-                var w = _p.Text(new(left, ry), text, mark, ftPt: 12f * _ts);
-                _p.Text(new(left + w + 4 * _ts, ry), "mSv/h", Dim, ftPt: 10.5f * _ts);
+                var w = _p.Text(new(left, ry), text, mark, size: 12f * _ts);
+                _p.Text(new(left + w + 4 * _ts, ry), "mSv/h", Dim, size: 10.5f * _ts);
                 _p.Line(new(bx, ry), new(bx + len, ry), Dim, 0.6f, 0f);
                 if (_doseMsvH > 0.01) _p.Line(new(bx, ry), new(DoseX(_doseMsvH), ry), mark, 1f, 2.2f);
                 _p.Line(new(bx, ry - 4 * _ts), new(bx, ry + 4 * _ts), Dim, 0.8f);
-                Tick(DoseX(0.1), ry, Charge, 5, "0.1", "RAISED", 0f);
-                Tick(DoseX(1), ry, Nose, 5, "1", "HIGH", 0f);
-                Tick(DoseX(10), ry, Warn, 6, "10", "SEVERE", 0f);
+                Tick(DoseX(0.1), ry, Charge, 5, "0.1", "RAISED", ref bar, 0f);
+                Tick(DoseX(1), ry, Nose, 5, "1", "HIGH", ref bar, 0f);
+                Tick(DoseX(10), ry, Warn, 6, "10", "SEVERE", ref bar, 0f);
                 // The orbit-average caret appears only for a finite average above zero.
                 if (double.IsFinite(_orbitDoseMsvH) && _orbitDoseMsvH > 0)
                 {
                     Caret(DoseX(_orbitDoseMsvH), ry);
-                    if (named) _p.Text(new(left, ry + 16 * _ts), "ORBIT AVG " + DoseRateText(_orbitDoseMsvH), Dim, ftPt: 9.5f * _ts);
+                    if (named) _p.Text(new(left, ry + 16 * _ts), "ORBIT AVG " + DoseRateText(_orbitDoseMsvH), Dim, size: 9.5f * _ts);
                 }
             }
         }
@@ -480,7 +488,7 @@ internal sealed partial class Hud
         x = xr;
         // Each pair draws a right-aligned value, puts its label 4 px left of it, then moves x left
         // by the value width plus 10 px, then 96 px more.
-        void pair(string label, string value) { x -= 10 * _ts + _p.Text(new(x, y), value, Ink, ftPt: 10.5f * _ts); _p.Text(new(x - 4 * _ts, y), label, Dim, ftPt: 10.5f * _ts); x -= 96 * _ts; }
+        void pair(string label, string value) { x -= 10 * _ts + _p.Text(new(x, y), value, Ink, size: 10.5f * _ts); _p.Text(new(x - 4 * _ts, y), label, Dim, size: 10.5f * _ts); x -= 96 * _ts; }
         // ISP and TWR are listed only when above zero; dV is always listed.
         if (perf.Isp > 0) pair("ISP", perf.Isp.ToString("F0", CultureInfo.InvariantCulture) + " s");
         if (perf.Twr > 0) pair("TWR", perf.Twr.ToString("F2", CultureInfo.InvariantCulture));

@@ -10,6 +10,7 @@
 using System;
 using System.Numerics;
 using Brutal.ImGuiApi;
+using Brutal.Numerics;
 
 namespace SpatialHud;
 
@@ -152,7 +153,7 @@ internal sealed class Pen
     /// <summary>
     /// A filled circle with no shadow pass, whatever Under says.
     /// </summary>
-    public void Disc(Vector2 c, float radius, Rgb col, float alpha)
+    public void Disc(Vector2 c, float radius, Rgb col, float alpha = 1f)
     {
         if (alpha <= 0.01f || !Ok(c)) return;
         Grow(c, radius);
@@ -182,7 +183,7 @@ internal sealed class Pen
     /// <summary>
     /// The outline variant uses Hair when width is not positive.
     /// </summary>
-    public void Triangle(Vector2 a, Vector2 b, Vector2 c, Rgb col, float alpha, bool filled, float width = 0f)
+    public void Triangle(Vector2 a, Vector2 b, Vector2 c, Rgb col, float alpha, bool filled = true, float width = 0f)
     {
         if (alpha <= 0.01f) return;
         Grow(a);
@@ -272,7 +273,7 @@ internal sealed class Pen
     /// Draws at [size] logical pixels, scaled by TextScale, with a dark outline.
     /// </summary>
     /// <returns>Width drawn, for laying callouts out.</returns>
-    public float Text(Vector2 at, string s, Rgb col, float alpha, float size, float align = 0f)
+    public float Text(Vector2 at, string s, Rgb col, float alpha = 1f, float size = 13f, float align = 0f)
     {
         // Alpha is lifted before the visibility test and capped at 1: 0.5 becomes 0.65 and 0.9
         // becomes 1.
