@@ -1,0 +1,128 @@
+// Example host: plays the mod loader's and the game's part on the stand-ins in stubs/. It finds the
+// [StarMapMod] class, runs its lifecycle, flies a stand-in craft in orbit and prints what each frame drew.
+// Usage: dotnet run --project example -- <frames> [<frame>:<x>,<y> | <frame>:<hit id>][><dx>,<dy>] ...
+// A mouse event moves the mouse there on its frame, presses on the next and releases on the one after;
+// with ">dx,dy" it drags by that much before the release. A hit id is looked up in the previous frame.
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Numerics;
+using System.Reflection;
+using Brutal.ImGuiApi;
+using Brutal.Numerics;
+using KSA;
+using StarMap.API;
+
+var docs = Path.Combine(AppContext.BaseDirectory, "documents");
+Environment.SetEnvironmentVariable("SPATIALHUD_DOCUMENTS", docs);
+var frames = args.Length > 0 ? int.Parse(args[0]) : 5;
+
+// The game: a body, a craft in a circular orbit round it, a camera behind the craft, the stock gauges.
+foreach (var id in new[] { "Navball", "Telemetry", "Altitude", "Resources", "GameTime", "CrewPortraits" })
+    GaugeCanvas.AllCanvases.Add(new GaugeCanvas(id));
+var body = new Astronomical { Id = "Earth", Mass = 5.972e24, MeanRadius = 6.371e6 };
+var craft = new Vehicle { Id = "Ship", Parent = body, Position = new double3(6.771e6, 0, 0) };
+craft.Orbit = Orbit.CreateFromStateCci(body, new UniverseTime(0), craft.Position, new double3(0, 7670, 0), 0);
+craft.NavBallData.Altitude = 400e3;
+Universe.CurrentSystem = new StarSystem();
+Universe.CurrentSystem.All.AddRange([body, craft]);
+var vp = new Viewport();
+vp.Camera = new Camera { Viewport = vp, Position = craft.Position - new double3(30, 0, 0) };
+KSA.Program.MainViewport = vp;
+KSA.Program.ControlledVehicle = craft;
+TimedAlert.CreateWarning("EXAMPLE ALERT", 60);
+
+// The loader: the marked class and its marked methods.
+var type = Assembly.Load("SpatialHud").GetTypes().Single(t => t.GetCustomAttribute<StarMapModAttribute>() != null);
+var mod = Activator.CreateInstance(type)!;
+void Call<T>(params object[] a) where T : Attribute
+{
+    foreach (var m in type.GetMethods().Where(m => m.GetCustomAttribute<T>() != null)) m.Invoke(mod, a);
+}
+Call<StarMapBeforeMainAttribute>();
+Call<StarMapAllModsLoadedAttribute>();
+
+var steps = new Dictionary<int, List<Action>>();
+void At(int f, Action a) { if (!steps.TryGetValue(f, out var l)) steps[f] = l = []; l.Add(a); }
+foreach (var arg in args.Skip(1))
+{
+    var colon = arg.IndexOf(':');
+    var frame = int.Parse(arg[..colon]);
+    var parts = arg[(colon + 1)..].Split('>');
+    var target = parts[0];
+    At(frame, () =>
+    {
+        ImGui.MousePos = Where(target);
+        Console.WriteLine($"  mouse to {target} ({ImGui.MousePos.X}, {ImGui.MousePos.Y})");
+        At(frame + 1, () => ImGui.MouseDown = true);
+        if (parts.Length > 1)
+        {
+            var d = Point(parts[1]);
+            At(frame + 2, () => ImGui.MousePos = new float2(ImGui.MousePos.X + d.X, ImGui.MousePos.Y + d.Y));
+            At(frame + 3, () => ImGui.MouseDown = false);
+        }
+        else
+            At(frame + 2, () => ImGui.MouseDown = false);
+    });
+}
+
+const double dt = 1 / 60.0;
+for (var f = 1; f <= frames; f++)
+{
+    if (steps.Remove(f, out var todo)) todo.ForEach(a => a());
+    Universe.Time += dt;
+    ImGui.NewFrame((float)dt);
+    // The game draws its alerts and crew clock, then runs the mods' after-GUI step.
+    TimedAlert.Active.RemoveAll(a => a.Until < Universe.Time);
+    foreach (var (text, _) in TimedAlert.Active)
+        Alert.DrawCenteredAlertText(120f, text, 0xFFFFFF, 1f, out _, out _);
+    CrewClock.Draw();
+    Call<StarMapAfterGuiAttribute>(dt);
+    Console.WriteLine($"frame {f}{(ImGui.MouseDown ? " (mouse down)" : "")}");
+    var cmds = ImGui.Background.Cmds.Concat(ImGui.Foreground.Cmds).ToList();
+    // A text drawn several times over itself (its outline) is printed once.
+    var texts = cmds.Where(c => c.Text != null).Select(c => c.Text!).ToList();
+    Console.WriteLine("  texts: " + string.Join(" | ", texts.Where((t, i) => i == 0 || texts[i - 1] != t)));
+    Console.WriteLine("  shapes: " + string.Join(", ", cmds.Where(c => c.Text == null).GroupBy(c => c.Kind).Select(g => $"{g.Key} {g.Count()}")));
+    if (Alert.Drawn.Count > 0) Console.WriteLine("  game alerts drawn by the game: " + string.Join(" | ", Alert.Drawn));
+    Alert.Drawn.Clear();
+    // The game takes what the mod put into its input buffers.
+    foreach (var e in InputEvents.FlightComputerInputBuffer) Console.WriteLine($"  input: flight computer {e.EnumValue.GetType().Name}.{e.EnumValue}{(e.Toggle ? " (toggle)" : "")}");
+    foreach (var e in InputEvents.BurnUpdateBuffer) Console.WriteLine($"  input: burn {(e.AddBurn ? "add" : "update")} at {e.Burn.Time.S:F0} s");
+    foreach (var e in InputEvents.AutoWarpBuffer) Console.WriteLine($"  input: warp {(e.StopWarp ? "stop" : $"to {e.WarpToTime.S:F0} s")}");
+    foreach (var e in InputEvents.VehicleInputBuffer) Console.WriteLine($"  input: vehicle {e.Action} {e.KeyAction}");
+    foreach (var e in InputEvents.ChangeTargetBuffer) Console.WriteLine($"  input: target {e.Target.Id}");
+    foreach (var e in InputEvents.TeleportInputBuffer) Console.WriteLine($"  input: teleport {e.Vehicle.Id}");
+    InputEvents.FlightComputerInputBuffer.Clear(); InputEvents.BurnUpdateBuffer.Clear(); InputEvents.AutoWarpBuffer.Clear();
+    InputEvents.VehicleInputBuffer.Clear(); InputEvents.ChangeTargetBuffer.Clear(); InputEvents.TeleportInputBuffer.Clear();
+    ImGui.EndFrame();
+}
+Console.WriteLine("stock gauges hidden: " + string.Join(", ", GaugeCanvas.AllCanvases.Where(c => !c.Enabled).Select(c => c.Id)));
+Call<StarMapUnloadAttribute>();
+Console.WriteLine("after unload, hidden: " + string.Join(", ", GaugeCanvas.AllCanvases.Where(c => !c.Enabled).Select(c => c.Id)));
+Console.WriteLine("log: " + Path.Combine(docs, "logs", "SpatialHud.log"));
+Console.WriteLine("settings: " + Path.Combine(docs, "SpatialHud", "settings.txt"));
+
+static float2 Point(string s)
+{
+    var xy = s.Split(',');
+    return new float2(float.Parse(xy[0], System.Globalization.CultureInfo.InvariantCulture), float.Parse(xy[1], System.Globalization.CultureInfo.InvariantCulture));
+}
+
+// A screen point, or the centre of the hit the mod registered under that id last frame.
+float2 Where(string target)
+{
+    if (char.IsDigit(target[0])) return Point(target);
+    var hud = type.GetField("_hud", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(mod)!;
+    foreach (var h in (IEnumerable)hud.GetType().GetProperty("Hits")!.GetValue(hud)!)
+    {
+        var t = h.GetType();
+        if ((string)t.GetProperty("Id")!.GetValue(h)! != target) continue;
+        var c = ((Vector2)t.GetProperty("Min")!.GetValue(h)! + (Vector2)t.GetProperty("Max")!.GetValue(h)!) / 2;
+        return new float2(c.X, c.Y);
+    }
+    Console.WriteLine($"  no hit {target} last frame");
+    return ImGui.MousePos;
+}
