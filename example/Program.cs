@@ -26,8 +26,11 @@ var body = new Astronomical { Id = "Earth", Mass = 5.972e24, MeanRadius = 6.371e
 var craft = new Vehicle { Id = "Ship", Parent = body, Position = new double3(6.771e6, 0, 0) };
 craft.Orbit = Orbit.CreateFromStateCci(body, new UniverseTime(0), craft.Position, new double3(0, 7670, 0), 0);
 craft.NavBallData.Altitude = 400e3;
+var station = new Vehicle { Id = "Station", Parent = body, Position = new double3(6.771e6, 20e3, 0) };
+station.Orbit = Orbit.CreateFromStateCci(body, new UniverseTime(0), station.Position, new double3(-20, 7665, 0), 0);
+craft.Target = station;
 Universe.CurrentSystem = new StarSystem();
-Universe.CurrentSystem.All.AddRange([body, craft]);
+Universe.CurrentSystem.All.AddRange([body, craft, station]);
 var vp = new Viewport();
 vp.Camera = new Camera { Viewport = vp, Position = craft.Position - new double3(30, 0, 0) };
 KSA.Program.MainViewport = vp;

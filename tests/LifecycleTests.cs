@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using Brutal.ImGuiApi;
 using Brutal.Numerics;
 using KSA;
@@ -13,6 +14,7 @@ public class LifecycleTests
 {
     // The mod fixes its documents folder on first use, so it is pointed at a temp folder first.
     static readonly string Docs = Path.Combine(Path.GetTempPath(), "spatialhud-tests-" + Guid.NewGuid().ToString("N"));
+    static readonly string SettingsFile = Path.Combine(Docs, "SpatialHud", "settings.txt");
     static LifecycleTests() => Environment.SetEnvironmentVariable("SPATIALHUD_DOCUMENTS", Docs);
 
     static Vehicle Fly()
@@ -20,6 +22,7 @@ public class LifecycleTests
         var body = new Astronomical { Id = "Earth", Mass = 5.972e24, MeanRadius = 6.371e6 };
         var v = new Vehicle { Id = "Ship", Parent = body, Position = new double3(6.771e6, 0, 0) };
         v.Orbit = Orbit.CreateFromStateCci(body, new UniverseTime(0), new double3(6.771e6, 0, 0), new double3(0, 7670, 0), 0);
+        v.NavBallData.Altitude = 400e3;
         Universe.CurrentSystem = new StarSystem();
         Universe.CurrentSystem.All.Add(body);
         Universe.CurrentSystem.All.Add(v);
@@ -30,28 +33,119 @@ public class LifecycleTests
         return v;
     }
 
+    static SpatialHudMod Load()
+    {
+        var mod = new SpatialHudMod();
+        mod.OnBeforeMain();
+        mod.OnAllModsLoaded();
+        return mod;
+    }
+
+    static Hud HudOf(SpatialHudMod mod) =>
+        (Hud)typeof(SpatialHudMod).GetField("_hud", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(mod)!;
+
+    /// <summary>One frame as the game runs it: its alerts first, then the mods' after-GUI step.</summary>
+    static void Frame(SpatialHudMod mod, string? alert = null)
+    {
+        ImGui.NewFrame(1 / 60f);
+        if (alert != null) Alert.DrawCenteredAlertText(0f, alert, 0xFFFFFF, 1f, out _, out _);
+        mod.OnAfterGui(1 / 60.0);
+        ImGui.EndFrame();
+    }
+
+    static DrawCmd[] Drawn() => ImGui.Background.Cmds.Concat(ImGui.Foreground.Cmds).ToArray();
+
     [Fact]
     public void LifecycleWritesFilesHidesGaugesAndDraws()
     {
         var navball = new GaugeCanvas("Navball");
         GaugeCanvas.AllCanvases.Add(navball);
         Fly();
-        var mod = new SpatialHudMod();
-        mod.OnBeforeMain();
-        mod.OnAllModsLoaded();
+        var mod = Load();
         var texts = 0;
         for (var i = 0; i < 3; i++)
         {
-            ImGui.NewFrame(1 / 60f);
-            mod.OnAfterGui(1 / 60.0);
-            texts += ImGui.Background.Texts().Count() + ImGui.Foreground.Texts().Count();
-            ImGui.EndFrame();
+            Frame(mod);
+            texts += Drawn().Count(c => c.Text != null);
         }
         Assert.False(navball.Enabled);
         Assert.True(texts > 0);
         mod.OnUnload();
         Assert.True(navball.Enabled);
-        Assert.True(File.Exists(Path.Combine(Docs, "SpatialHud", "settings.txt")));
+        Assert.True(File.Exists(SettingsFile));
         Assert.True(File.Exists(Path.Combine(Docs, "logs", "SpatialHud.log")));
+    }
+
+    [Fact]
+    public void GameAlertIsRestyledBelowTheGlanceLine()
+    {
+        Fly();
+        var mod = Load();
+        Frame(mod);
+        Frame(mod, "LOW POWER");
+        var cmds = Drawn();
+        // The glance line's altitude is the topmost "400 km"; the alert drawn at cursor 0 sits below it.
+        var glance = cmds.Where(c => c.Text == "400 km").Min(c => c.Pts[0].Y);
+        var alert = cmds.First(c => c.Text == "LOW POWER").Pts[0].Y;
+        Assert.True(alert > glance + 16, $"alert at {alert}, glance at {glance}");
+        mod.OnUnload();
+    }
+
+    [Fact]
+    public void OrbitAndFlightPanelsReadTheOrbitAndTarget()
+    {
+        var v = Fly();
+        var station = new Vehicle { Id = "Station", Parent = v.Parent };
+        station.Orbit = Orbit.CreateFromStateCci(v.Parent!, new UniverseTime(0), new double3(6.771e6, 20e3, 0), new double3(-20, 7665, 0), 0);
+        v.Target = station;
+        var mod = Load();
+        Frame(mod);
+        var texts = Drawn().Select(c => c.Text).ToHashSet();
+        v.Target = null;
+        mod.OnUnload();
+        // 7670 m/s at 6771 km round this body gives a periapsis 391 km up and a period of 1h 32m.
+        Assert.Superset(new[] { "PE", "391 km", "1h 32m", "STATION", "20.0 km" }.ToHashSet(), texts);
+    }
+
+    [Fact]
+    public void RingMenuModeSendsFlightComputerInput()
+    {
+        var v = Fly();
+        var mod = Load();
+        var hud = HudOf(mod);
+        Frame(mod);
+        Assert.True(hud.Click("ctl:ALL"));
+        Frame(mod);
+        InputEvents.FlightComputerInputBuffer.Clear();
+        Assert.True(hud.Click("menu:SURFUP"));
+        var sent = Assert.Single(InputEvents.FlightComputerInputBuffer);
+        Assert.Equal(FlightComputerAttitudeTrackTarget.SurfaceUp, sent.EnumValue);
+        Assert.Same(v, sent.Vehicle);
+        Assert.True(hud.Click("menu:close"));
+        Assert.False(hud.MenuOpen);
+        mod.OnUnload();
+    }
+
+    [Fact]
+    public void HudOffRestoresGaugesAndOnButtonBringsItBack()
+    {
+        var canvas = new GaugeCanvas("Telemetry");
+        GaugeCanvas.AllCanvases.Add(canvas);
+        Fly();
+        var mod = Load();
+        var hud = HudOf(mod);
+        Frame(mod);
+        Assert.False(canvas.Enabled);
+        Assert.True(hud.Click("btn:settings"));
+        Frame(mod);
+        Assert.True(hud.Click("menu:hudOff"));
+        Assert.Contains("enabled = false", File.ReadAllText(SettingsFile));
+        Frame(mod);
+        Assert.True(canvas.Enabled);
+        Assert.True(hud.Click("btn:on"));
+        Assert.Contains("enabled = true", File.ReadAllText(SettingsFile));
+        Frame(mod);
+        Assert.False(canvas.Enabled);
+        mod.OnUnload();
     }
 }
