@@ -256,9 +256,9 @@ internal sealed partial class Hud
     void StageOff() => Send(VehicleEngine.STAGE_OFF, false);
 
     /// <summary>
-    /// "nav" followed by the same six keys as `ZoneKeys`.
+    /// "nav", the same six keys as `ZoneKeys`, then "top", as in `Settings.PanelKeys`.
     /// </summary>
-    static readonly string[] PlateKeys = ["nav", "tl", "tr", "bl", "br", "orb", "fly"];
+    static readonly string[] PlateKeys = ["nav", "tl", "tr", "bl", "br", "orb", "fly", "top"];
     static readonly Glyph GlyphSettings = new(
         [0.743f, -0.9876f, 0.7881f, -0.9876f, 0.743f, -0.9769f, 0.7881f, -0.9769f,
             0.743f, -0.9713f, 0.7881f, -0.9713f, 0.743f, -0.9605f, 0.7881f, -0.9605f,
@@ -283,7 +283,7 @@ internal sealed partial class Hud
         bool Both = false);
 
     /// <summary>
-    /// `PlateKeys` without "nav".
+    /// `PlateKeys` without "nav" and "top", since the zone "top" is the navball's top rim.
     /// </summary>
     static readonly string[] ZoneKeys = ["tl", "tr", "bl", "br", "orb", "fly"];
 
@@ -362,8 +362,7 @@ internal sealed partial class Hud
         PastelTeal = new(159, 220, 220), PastelRose = new(240, 182, 208);
 
     /// <summary>
-    /// Maps panel keys to a kind and a caption with ordinal matching; it also has "top", which
-    /// `PlateKeys` lacks.
+    /// Maps panel keys to a kind and a caption with ordinal matching.
     /// </summary>
     static readonly Dictionary<string, (string Name, string Label)> PanelInfo = new(StringComparer.Ordinal)
     {

@@ -210,7 +210,7 @@ internal static class Settings
     public static void Refresh(double dt)
     {
         // Each call adds at most one second and never a negative amount, so a long stall cannot
-        // skip the gate. At least two calls are needed before the file is checked.
+        // skip the gate. _sinceRead starts past the gate, so the first call checks the file.
         _sinceRead += Math.Clamp(dt, 0, 1);
         if (_sinceRead < 2) return;
         _sinceRead = 0;
@@ -225,6 +225,8 @@ internal static class Settings
             var when = File.GetLastWriteTimeUtc(FilePath);
             if (when == _stamp) return;
             _stamp = when;
+            // A place, size or backing line deleted from the file puts that group's default back.
+            Places.Clear(); Sizes.Clear(); Backings.Clear();
 
             foreach (var raw in File.ReadAllLines(FilePath))
             {
@@ -235,8 +237,8 @@ internal static class Settings
                 var key = parts[0].Trim();
                 var value = parts[1].Trim();
                 // Keys are matched case-sensitively. Unknown keys and unparsable values leave the
-                // current value alone, and an option missing from the file keeps its in-memory
-                // value rather than being reset.
+                // current value alone, and an option missing from the file, other than the
+                // per-group place, size and backing, keeps its in-memory value.
                 switch (key)
                 {
                     case "enabled":

@@ -45,11 +45,11 @@ public class LifecycleTests
         (Hud)typeof(SpatialHudMod).GetField("_hud", BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(mod)!;
 
     /// <summary>One frame as the game runs it: its alerts first, then the mods' after-GUI step.</summary>
-    static void Frame(SpatialHudMod mod, string? alert = null)
+    static void Frame(SpatialHudMod mod, string? alert = null, double dt = 1 / 60.0)
     {
-        ImGui.NewFrame(1 / 60f);
+        ImGui.NewFrame((float)dt);
         if (alert != null) Alert.DrawCenteredAlertText(0f, alert, 0xFFFFFF, 1f, out _, out _);
-        mod.OnAfterGui(1 / 60.0);
+        mod.OnAfterGui(dt);
         ImGui.EndFrame();
     }
 
@@ -146,6 +146,78 @@ public class LifecycleTests
         Assert.Contains("enabled = true", File.ReadAllText(SettingsFile));
         Frame(mod);
         Assert.False(canvas.Enabled);
+        mod.OnUnload();
+    }
+
+    [Fact]
+    public void PanelModeMovesScalesMinimisesAndResets()
+    {
+        Fly();
+        var mod = Load();
+        var hud = HudOf(mod);
+        Frame(mod);
+        Frame(mod);
+        Assert.True(hud.DragBy("btn:move:top", new(40, 0)));
+        Assert.NotNull(Settings.Place("top"));
+        Assert.True(hud.DragBy("btn:scale:tl", new(50, 0)));
+        Assert.Equal(1.2f, Settings.PanelScale("tl"), 3);
+        Assert.True(hud.Click("bar:min:tl"));
+        Assert.Equal(1, Settings.StateOf("tl"));
+        Assert.Contains("panel_tl = minimized", File.ReadAllText(SettingsFile));
+        Frame(mod);
+        Assert.True(hud.Click("menu:panel:spatialhud:tl"));
+        Assert.Equal(0, Settings.StateOf("tl"));
+        Frame(mod);
+        // The first click only arms the reset.
+        Assert.True(hud.Click("btn:reset"));
+        Assert.NotNull(Settings.Place("top"));
+        Frame(mod);
+        Assert.True(hud.Click("btn:reset"));
+        Assert.Null(Settings.Place("top"));
+        Assert.Equal(1f, Settings.PanelScale("tl"));
+        mod.OnUnload();
+    }
+
+    [Fact]
+    public void SettingsFileChangesOnDiskAreReadBack()
+    {
+        Fly();
+        var mod = Load();
+        Settings.SetPlace("tl", new(0.25f, 0.25f));
+        Settings.Save();
+        Frame(mod, dt: 1);
+        Frame(mod, dt: 1);
+        var text = File.ReadAllText(SettingsFile).Replace("scale = 1", "scale = 1.5");
+        File.WriteAllText(SettingsFile, string.Join("\n", text.Split('\n').Where(l => !l.StartsWith("place_tl"))));
+        File.SetLastWriteTimeUtc(SettingsFile, DateTime.UtcNow.AddMinutes(1));
+        Frame(mod, dt: 1);
+        Frame(mod, dt: 1);
+        Assert.Equal(1.5f, Settings.Scale);
+        // A deleted place line puts the panel back where it started.
+        Assert.Null(Settings.Place("tl"));
+        File.WriteAllText(SettingsFile, File.ReadAllText(SettingsFile).Replace("scale = 1.5", "scale = 1"));
+        File.SetLastWriteTimeUtc(SettingsFile, DateTime.UtcNow.AddMinutes(2));
+        Frame(mod, dt: 1);
+        Frame(mod, dt: 1);
+        Assert.Equal(1f, Settings.Scale);
+        mod.OnUnload();
+    }
+
+    [Fact]
+    public void RegisteredPanelShowsInTheMenuBarAndToggles()
+    {
+        Fly();
+        var mod = Load();
+        var hud = HudOf(mod);
+        var state = 0;
+        PanelMenu.Register("other:panel", "OTHER", "orbit", () => state, s => state = s, () => 0);
+        Frame(mod);
+        Assert.True(hud.Click("menu:panel:other:panel"));
+        Assert.Equal(2, state);
+        Frame(mod);
+        Assert.True(hud.Click("menu:panel:other:panel"));
+        Assert.Equal(0, state);
+        PanelMenu.Entries.Clear();
         mod.OnUnload();
     }
 }
