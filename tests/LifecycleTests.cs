@@ -152,7 +152,7 @@ public class LifecycleTests
     [Fact]
     public void PanelModeMovesScalesMinimisesAndResets()
     {
-        Fly();
+        var v = Fly();
         var mod = Load();
         var hud = HudOf(mod);
         Frame(mod);
@@ -175,6 +175,12 @@ public class LifecycleTests
         Assert.True(hud.Click("btn:reset"));
         Assert.Null(Settings.Place("top"));
         Assert.Equal(1f, Settings.PanelScale("tl"));
+        Frame(mod);
+        Assert.True(hud.Click("btn:plane"));
+        Assert.True(Settings.Plane);
+        Assert.Equal(VehicleReferenceFrame.EnuBody, v.NavBallData.Frame);
+        Assert.True(hud.Click("btn:rocket"));
+        Assert.Contains("mode = rocket", File.ReadAllText(SettingsFile));
         mod.OnUnload();
     }
 
