@@ -108,6 +108,25 @@ public class LifecycleTests
     }
 
     [Fact]
+    public void CornerPanelRowsSendInput()
+    {
+        Fly();
+        var mod = Load();
+        var hud = HudOf(mod);
+        Frame(mod);
+        Frame(mod);
+        InputEvents.FlightComputerInputBuffer.Clear();
+        Assert.True(hud.Click("ctl:RCS"));
+        var sent = Assert.Single(InputEvents.FlightComputerInputBuffer);
+        Assert.Equal(FlightComputerRCSMode.Disabled, sent.EnumValue);
+        Assert.True(sent.Toggle);
+        var was = Program.DisplayGameTime;
+        Assert.True(hud.Click("time:mode"));
+        Assert.NotEqual(was, Program.DisplayGameTime);
+        mod.OnUnload();
+    }
+
+    [Fact]
     public void RingMenuModeSendsFlightComputerInput()
     {
         var v = Fly();
