@@ -128,7 +128,7 @@ internal sealed partial class Hud
                 _late.Add((at + new Vector2(0, 12f * _ts), 1f, 0.5f, [(m.Name, m.Col, 9f)]));
         }
 
-        var nose = Pt(Double3Ex.Transform(double3.UnitX, _helm2Cce), out float nd);
+        var nose = Pt(NoseDir, out float nd);
         if (nd < 0.5f)
         {
             _p.Line(nose - new Vector2(12f, 0) * _ts, nose - new Vector2(4f, 0) * _ts, Nose, 1f, 2f);
@@ -139,11 +139,14 @@ internal sealed partial class Hud
     void RimLeft() => throw new NotImplementedException();
     void RimRight() => throw new NotImplementedException();
 
+    /// <summary>Where the craft points, in the ball's frame: the helm's x axis.</summary>
+    double3 NoseDir => Double3Ex.Transform(double3.UnitX, _helm2Cce);
+
     /// <summary>Above the ball: the nose's heading and pitch on the ball, then altitude and speed.</summary>
     void RimTop()
     {
         Measure("nav");
-        var nose = Double3Ex.Transform(double3.UnitX, _helm2Cce);
+        var nose = NoseDir;
         double heading = Math.Atan2(double3.Dot(nose, Nav(90, 0)), double3.Dot(nose, Nav(0, 0))) / DegD;
         double pitch = Math.Asin(Math.Clamp(double3.Dot(nose, Nav(0, 90)), -1, 1)) / DegD;
         if (heading < 0) heading += 360;

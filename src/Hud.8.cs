@@ -124,6 +124,14 @@ internal sealed partial class Hud
         Row("ECC", ecc.ToString("F3", CultureInfo.InvariantCulture), Ink, "");
     }
 
+    /// <summary>The speed away from the body's centre, signed.</summary>
+    static string Climb(StateVectors sv)
+    {
+        double r = sv.PositionCci.Length();
+        double climb = r > 1 ? double3.Dot(sv.VelocityCci, sv.PositionCci) / r : 0;
+        return (climb < 0 ? "-" : "+") + Speed(climb);
+    }
+
     void FlightPanel()
     {
         _flyHeight = 0;
@@ -152,11 +160,9 @@ internal sealed partial class Hud
                 FlyRule(ref row);
             }
             var sv = _v.Orbit.StateVectors;
-            double r = sv.PositionCci.Length();
             Group();
             Row("SPEED", Speed(sv.VelocityCci.Length()), Ink);
-            double climb = r > 1 ? double3.Dot(sv.VelocityCci, sv.PositionCci) / r : 0;
-            Row("VERTICAL", (climb < 0 ? "-" : "+") + Speed(climb), Ink);
+            Row("VERTICAL", Climb(sv), Ink);
             Group();
             Row("STAGE dV", Speed(_v.NavBallData.DeltaV), Ink);
             Row("TOTAL dV", Speed(_v.Parts.PerformanceSequences.TotalDeltaV), Dim);
@@ -209,13 +215,11 @@ internal sealed partial class Hud
         {
             var body = _v.Parent;
             var sv = _v.Orbit.StateVectors;
-            double r = sv.PositionCci.Length();
-            double climb = r > 1 ? double3.Dot(sv.VelocityCci, sv.PositionCci) / r : 0;
             var cells = new List<(string name, string value, Rgb col)>
             {
                 ("ALTITUDE", Dist(_v.NavBallData.Altitude), Ink),
                 ("SPEED", Speed(sv.VelocityCci.Length()), Ink),
-                ("VERTICAL", (climb < 0 ? "-" : "+") + Speed(climb), Ink),
+                ("VERTICAL", Climb(sv), Ink),
             };
             if (body != null && body.Mass > 0)
             {
