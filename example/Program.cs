@@ -1,8 +1,9 @@
 // Example host: plays the mod loader's and the game's part on the stand-ins in stubs/. It finds the
 // [StarMapMod] class, runs its lifecycle, flies a stand-in craft in orbit and prints what each frame drew.
-// Usage: dotnet run --project example -- <frames> [<frame>:<x>,<y> | <frame>:<hit id>][><dx>,<dy>] ...
+// Usage: dotnet run --project example -- <frames> [<frame>:<x>,<y> | <frame>:<hit id>][><dx>,<dy>[+<n>]] ...
 // A mouse event moves the mouse there on its frame, presses on the next and releases on the one after;
-// with ">dx,dy" it drags by that much before the release. A hit id is looked up in the previous frame.
+// with ">dx,dy" it drags by that much before the release, and "+n" after it holds n frames more.
+// A hit id is looked up in the previous frame.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -26,6 +27,11 @@ var body = new Astronomical { Id = "Earth", Mass = 5.972e24, MeanRadius = 6.371e
 var craft = new Vehicle { Id = "Ship", Parent = body, Position = new double3(6.771e6, 0, 0) };
 craft.Orbit = Orbit.CreateFromStateCci(body, new UniverseTime(0), craft.Position, new double3(0, 7670, 0), 0);
 craft.NavBallData.Altitude = 400e3;
+craft.NavBallData.DeltaV = 1500;
+craft.Parts.Resources.AddRange([new() { Name = "LOX", Mass = 1800, Capacity = 2400 }, new() { Name = "RP-1", Mass = 700, Capacity = 1000 }]);
+craft.Parts.SequenceList.Sequences = [new() { Number = 1, Activated = true, Slots = [(new Decoupler(), new Part())] },
+    new() { Number = 2, Slots = [(new EngineController(), new Part())] }];
+craft.Parts.PerformanceSequences = new() { TotalDeltaV = 2400, PerformanceSequences = [new(), new() { Isp = 320, Twr = 1.2, DeltaV = 1500 }] };
 var station = new Vehicle { Id = "Station", Parent = body, Position = new double3(6.771e6, 20e3, 0) };
 station.Orbit = Orbit.CreateFromStateCci(body, new UniverseTime(0), station.Position, new double3(-20, 7665, 0), 0);
 craft.Target = station;
@@ -62,9 +68,10 @@ foreach (var arg in args.Skip(1))
         At(frame + 1, () => ImGui.MouseDown = true);
         if (parts.Length > 1)
         {
-            var d = Point(parts[1]);
+            var hold = parts[1].Split('+');
+            var d = Point(hold[0]);
             At(frame + 2, () => ImGui.MousePos = new float2(ImGui.MousePos.X + d.X, ImGui.MousePos.Y + d.Y));
-            At(frame + 3, () => ImGui.MouseDown = false);
+            At(frame + 3 + (hold.Length > 1 ? int.Parse(hold[1]) : 0), () => ImGui.MouseDown = false);
         }
         else
             At(frame + 2, () => ImGui.MouseDown = false);

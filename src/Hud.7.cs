@@ -9,6 +9,7 @@
 using System;
 using System.Collections.Generic;
 using System.Globalization;
+using System.Linq;
 using System.Numerics;
 using Brutal.Numerics;
 using KSA;
@@ -74,9 +75,68 @@ internal sealed partial class Hud
         public bool names;
     }
 
-    void Gather() => throw new NotImplementedException();
-    int CrewAlert() => throw new NotImplementedException();
-    void Belts() => throw new NotImplementedException();
+    /// <summary>The slow lists: tanks, stages (a newly fired one starts the strip's glide), events and dose.</summary>
+    void Gather()
+    {
+        _tankRows.Clear();
+        foreach (var t in _tanks.Values) t.Seen = false;
+        var res = _v.Parts.Resources;
+        for (int i = 0; i < res.Count; i++)
+            Update(TankFor(res[i].Name, TankColours[i % TankColours.Length]), (float)res[i].Mass,
+                res[i].Capacity > 0 ? (float)(res[i].Mass / res[i].Capacity) : 0f, Mass(res[i].Mass));
+        foreach (var gone in _tanks.Where(kv => !kv.Value.Seen).Select(kv => kv.Key).ToList()) _tanks.Remove(gone);
+
+        _stages.Clear();
+        var seqs = _v.Parts.SequenceList.Sequences;
+        for (int i = 0; i < seqs.Length; i++)
+        {
+            var st = new Stage { Number = seqs[i].Number, Index = i, Activated = seqs[i].Activated };
+            foreach (var (module, part) in seqs[i].Slots) st.Icons.Add(IconFor(module, part));
+            _stages.Add(st);
+        }
+        int next = _stages.FindIndex(st => !st.Activated);
+        if (_lastNext != int.MinValue && next != _lastNext) _stageAnimAt = _clock;
+        _lastNext = next;
+
+        _events.Clear();
+        if (_v.FlightComputer.Burn is { } b)
+            _events.Add(new("BURN", Speed(b.DeltaV.Length()), Mnv, b.Time));
+        if (_v.NextCrewEvent is { } ce)
+            _events.Add(new(CrewCountdown.GetTitle(ce.Hazard).ToUpperInvariant(), ce.Kitten.Name, Warn,
+                Universe.GetElapsedTime() + ce.Remaining.S));
+        _events.Sort((x, y) => x.At.S.CompareTo(y.At.S));
+
+        // The craft's dose rate is its worst-placed kitten's, from Sv/s to mSv/h.
+        _doseMsvH = Universe.Rules.Radiation && _crew.Count > 0
+            ? _crew.Max(c => c.card.DoseRate / new SievertsPerSecond(1d)) * 3.6e6 : double.NaN;
+    }
+
+    /// <summary>The crew panel's alert, as Alerts rates the crew clock: 2 at AutoThrow, 1 past Clear.</summary>
+    int CrewAlert() => _v.NextCrewEvent is { } ev
+        ? ev.Stage >= CrewStage.AutoThrow ? 2 : ev.Stage != CrewStage.Clear ? 1 : 0 : 0;
+
+    /// <summary>
+    /// Round the craft: the horizon as a belt BeltDeg wide, sky above and ground below, and the
+    /// orbit's plane as a great circle through radial out and the way ahead.
+    /// </summary>
+    void Belts()
+    {
+        Measure("nav");
+        for (int h = 0; h < 360; h += 5)
+        {
+            Seg(Nav(h, BeltDeg / 2), Nav(h + 5, BeltDeg / 2), Sky, 0.6f);
+            Seg(Nav(h, -BeltDeg / 2), Nav(h + 5, -BeltDeg / 2), Ground, 0.6f);
+        }
+        var body = _v.Parent;
+        var sv = _v.Orbit.StateVectors;
+        var n = double3.Cross(sv.PositionCci, sv.VelocityCci);
+        if (body == null || n.Length() < 1e-3) return;
+        var rout = Double3Ex.Transform(Double3Ex.Normalized(sv.PositionCci), body.GetCci2Cce());
+        var ahead = Double3Ex.Transform(Double3Ex.Normalized(double3.Cross(n, sv.PositionCci)), body.GetCci2Cce());
+        // Past t = 1 the quarter-turn slerp keeps going round, so t 0..4 is the whole circle.
+        for (int k = 0; k < 48; k++)
+            Seg(Slerp(rout, ahead, Math.PI / 2, k / 12.0), Slerp(rout, ahead, Math.PI / 2, (k + 1) / 12.0), Pro, 0.45f);
+    }
 
     /// <summary>
     /// The ball: the body's backing, a grid every 30 degrees, the orbit's and target's markers
@@ -135,9 +195,72 @@ internal sealed partial class Hud
             _p.Line(nose + new Vector2(4f, 0) * _ts, nose + new Vector2(12f, 0) * _ts, Nose, 1f, 2f);
             _p.Disc(nose, 2.2f * _ts, Nose, 1f);
         }
+        if (_navHot) NavBar();
     }
-    void RimLeft() => throw new NotImplementedException();
-    void RimRight() => throw new NotImplementedException();
+
+    /// <summary>
+    /// The ball's bar while it is hot: the navball glyph on the left wing, close, minimise, scale
+    /// and opacity on the right, and the strip between them a handle that moves the ball.
+    /// </summary>
+    void NavBar()
+    {
+        float s = _ts0 * NavBarSize;
+        float r = _rs * 1.045f + (NavBarClear + NavBarWing * 0.5f) * s;
+        float wing = NavBarWingLen * s / r, strip = 2 * NavBarShoulder * s / r;
+        // Centred up and to the left of the ball, running clockwise from the left end.
+        float a0 = -0.75f * MathF.PI - wing - strip * 0.5f, a1 = a0 + 2 * wing + strip;
+        _p.Band(_c, r, a0, a0 + wing, NavBarWing * s, Black, Chrome.BarBlack(Settings.NavBacking));
+        _p.Band(_c, r + (NavBarWing - NavBarThin) * 0.5f * s, a0 + wing, a1 - wing, NavBarThin * s, Black, Chrome.BarBlack(Settings.NavBacking));
+        _p.Band(_c, r, a1 - wing, a1, NavBarWing * s, Black, Chrome.BarBlack(Settings.NavBacking));
+        var lo = new Vector2(float.MaxValue);
+        var hi = new Vector2(float.MinValue);
+        for (int i = 0; i <= 8; i++)
+            foreach (float rr in new[] { r - NavBarWing * 0.5f * s, r + NavBarWing * 0.5f * s })
+            {
+                var q = OnRim(a0 + (a1 - a0) * i / 8, rr);
+                lo = Vector2.Min(lo, q);
+                hi = Vector2.Max(hi, q);
+            }
+        _navBarBox = new Chrome.Spot(lo, hi);
+        var mid = OnRim(-0.75f * MathF.PI, r);
+        var half = new Vector2(NavBarShoulder, NavBarShoulder) * s;
+        _hits.Add(new Hit("btn:move", mid - half, mid + half, () => { }, NavMove, false));
+        NavBarControls(d => (OnRim(a0 + d / r, r), a0 + d / r + MathF.PI / 2),
+            d => (OnRim(a1 - d / r, r), a1 - d / r + MathF.PI / 2));
+    }
+
+    /// <summary>Left of the ball, the engine: the g in use against the limit, and the stage's share of the delta-v.</summary>
+    void RimLeft()
+    {
+        Measure("nav");
+        float r = _rs * 1.045f + 8f * _ts;
+        const float a0 = MathF.PI * 0.8f, sweep = MathF.PI * 0.4f;
+        double g = _v.FlightComputer.TotalAcceleration / 9.80665;
+        double gMax = _v.StructuralLoad.MaxGLoad > 0 ? _v.StructuralLoad.MaxGLoad : _v.FlightComputer.MaxGLoad;
+        double dv = _v.NavBallData.DeltaV, total = _v.Parts.PerformanceSequences.TotalDeltaV;
+        Gauge(r, a0, sweep, gMax > 0 ? (float)(g / gMax) : 0f, Nose, true, g > 0.01);
+        Ticks(r - 3f * _ts, r + 3f * _ts, a0, sweep, [0.25f, 0.5f, 0.75f, 0.9f], 0.6f);
+        Gauge(r + 9f * _ts, a0, sweep, total > 0 ? (float)(dv / total) : 0f, Charge, false, dv > 0);
+        var col = new InfoColumn { at = _c - new Vector2(r + 22f * _ts, 0), x0 = -64f * _ts, xr = -68f * _ts, s = _ts, names = Show("left") };
+        InfoRow(-8f, g.ToString("F2", CultureInfo.InvariantCulture) + " g", Nose, "ACCEL", ref col);
+        InfoRow(10f, Speed(dv), Charge, "STAGE dV", ref col);
+    }
+
+    /// <summary>Right of the ball, a gauge and a row per tank; a tank whose mass just changed is lit as in use.</summary>
+    void RimRight()
+    {
+        Measure("nav");
+        var col = new InfoColumn { s = _ts, x0 = 0, xr = 132f * _ts, names = Show("right") };
+        float r = _rs * 1.045f + 8f * _ts;
+        for (int i = 0; i < _tankRows.Count && i < 6; i++)
+        {
+            var t = _tankRows[i];
+            bool on = _clock - t.ChangedAt < 1.0;
+            Gauge(r + i * 7f * _ts, MathF.PI * 0.2f, -MathF.PI * 0.4f, t.Frac, t.Col, false, on);
+            col.at = _c + new Vector2(r + (22f + 7f * _tankRows.Count) * _ts, (i - (_tankRows.Count - 1) * 0.5f) * 18f * _ts);
+            InfoRow(0, t.Amount, on ? Ink : t.Col, t.Name, ref col, 10.5f);
+        }
+    }
 
     /// <summary>Where the craft points, in the ball's frame: the helm's x axis.</summary>
     double3 NoseDir => Double3Ex.Transform(double3.UnitX, _helm2Cce);
@@ -167,6 +290,20 @@ internal sealed partial class Hud
             float ang = -MathF.PI / 2 + (i - (cells.Length - 1) * 0.5f) * step;
             _p.BentText(_c, r, ang, cells[i].value, Ink, 1f, 11f * _ts, false);
             if (named) _p.BentText(_c, r + 13f * _ts, ang, cells[i].name, Dim, 1f, 8.5f * _ts, false);
+        }
+        // Above the names, the navball's frames, each a hit that switches to it.
+        if (!named) return;
+        var v = _v;
+        for (int i = 0; i < Frames.Length; i++)
+        {
+            var (id, name, kind) = Frames[i];
+            float ang = -MathF.PI / 2 + (i - (Frames.Length - 1) * 0.5f) * step * 0.8f;
+            bool on = v.NavBallData.Frame == kind;
+            _p.BentText(_c, r + 30f * _ts, ang, id, on ? Ink : Dim, on ? 1f : 0.7f, 9f * _ts, false);
+            var at = OnRim(ang, r + 30f * _ts);
+            var half = new Vector2(_p.TextWidth(id, 9f * _ts) * 0.5f + 3f * _ts, 7f * _ts);
+            _hits.Add(new Hit("frame:" + id, at - half, at + half, () => v.SetNavBallFrame(kind), null, false));
+            if (Vector2.Distance(at, _mouse) < half.X) _tip = name;
         }
     }
 }

@@ -108,7 +108,13 @@ public sealed class Part
 }
 
 public enum PerformanceEnvironment { Atmospheric, Vacuum }
-public sealed class Sequence { public int Number; public PerformanceEnvironment Environment; }
+public sealed class Sequence
+{
+    public int Number;
+    public PerformanceEnvironment Environment;
+    public bool Activated;
+    public List<(ISequenced Module, Part Part)> Slots = [];
+}
 public sealed class SequenceList { public Sequence[] Sequences = []; }
 public struct StagePerformance { public double Isp, Twr, DeltaV; }
 
@@ -137,7 +143,11 @@ public sealed class PartTree
     public StagePerformances PerformanceSequences = new();
     public SequenceList SequenceList = new();
     public List<IVASeat> Seats = [];
+    public List<Resource> Resources = [];
 }
+
+/// <summary>One resource the craft carries, summed over its tanks.</summary>
+public sealed class Resource { public string Name = ""; public double Mass, Capacity; }
 
 public sealed class IVASeat
 {

@@ -108,6 +108,39 @@ public class LifecycleTests
     }
 
     [Fact]
+    public void NavSphereMarkersFramesAndSnapBack()
+    {
+        var v = Fly();
+        v.Parts.Resources.Add(new() { Name = "LOX", Mass = 1800, Capacity = 2400 });
+        var mod = Load();
+        var hud = HudOf(mod);
+        hud.ForceNames = true;
+        Frame(mod);
+        Frame(mod);
+        Assert.Superset(new[] { "ACCEL", "LOX", "1.80 t" }.ToHashSet(), Drawn().Select(c => c.Text).ToHashSet());
+        InputEvents.FlightComputerInputBuffer.Clear();
+        Assert.True(hud.Click("mark:pro"));
+        Assert.Equal(FlightComputerAttitudeTrackTarget.ProgradeVelocity, Assert.Single(InputEvents.FlightComputerInputBuffer).EnumValue);
+        Assert.True(hud.Click("frame:SURF"));
+        Assert.Equal(VehicleReferenceFrame.Surface, v.NavBallData.Frame);
+
+        // Dragged off the craft into panels, then held back over it for two seconds.
+        Assert.True(hud.DragBy("btn:move", new(-300, -100)));
+        Assert.True(Settings.Panels);
+        Frame(mod);
+        var grip = hud.Hits.Single(h => h.Id == "btn:move");
+        ImGui.MousePos = new((grip.Min.X + grip.Max.X) / 2, (grip.Min.Y + grip.Max.Y) / 2);
+        Frame(mod);
+        ImGui.MouseDown = true;
+        Frame(mod);
+        ImGui.MousePos = new(ImGui.MousePos.X + 300, ImGui.MousePos.Y + 100);
+        for (var i = 0; i < 25; i++) Frame(mod, dt: 0.1);
+        ImGui.MouseDown = false;
+        Assert.False(Settings.Panels);
+        mod.OnUnload();
+    }
+
+    [Fact]
     public void CornerPanelRowsSendInput()
     {
         Fly();
