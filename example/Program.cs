@@ -35,6 +35,19 @@ craft.Parts.PerformanceSequences = new() { TotalDeltaV = 2400, PerformanceSequen
 var station = new Vehicle { Id = "Station", Parent = body, Position = new double3(6.771e6, 20e3, 0) };
 station.Orbit = Orbit.CreateFromStateCci(body, new UniverseTime(0), station.Position, new double3(-20, 7665, 0), 0);
 craft.Target = station;
+// Three kittens in three seats of one cabin and a fourth seat spare; radiation and life support on.
+foreach (var (name, hash) in new[] { ("Bill", 1ul), ("Val", 2ul), ("Jeb", 3ul) })
+{
+    Universe.KittenRoster.Kittens.Add(new KittenRosterEntryData { Name = name, NameHash = hash, DoseRate = new(1e-7), AcuteDose = new(0.2) });
+    craft.Parts.Seats.Add(new IVASeat { Name = "Seat " + hash, AssignedKittenHash = hash });
+}
+craft.Parts.Seats.Add(new IVASeat { Name = "Seat 4" });
+Universe.Rules.Radiation = Universe.Rules.LifeSupport = true;
+craft.NextCrewEvent = new CrewEvent { Kitten = Universe.KittenRoster.Kittens[0], Stage = CrewStage.Warn, Hazard = CrewHazard.Water,
+    Remaining = new(7200), Vessel = craft };
+CrewClock.HasHazards = true;
+craft.LifeSupportForecast = new() { Kittens = 3, Level = LifeSupportLevel.Hardship, LimitName = "Water", LevelRemaining = new(7200),
+    AirRemaining = new(90000), WaterRemaining = new(7200), FoodRemaining = new(200000), ScrubberRemaining = new(double.PositiveInfinity) };
 Universe.CurrentSystem = new StarSystem();
 Universe.CurrentSystem.All.AddRange([body, craft, station]);
 var vp = new Viewport();

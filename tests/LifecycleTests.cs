@@ -141,6 +141,32 @@ public class LifecycleTests
     }
 
     [Fact]
+    public void CrewPanelMovesAKittenSendsEvaAndRaisesItsAlert()
+    {
+        var v = Fly();
+        Universe.KittenRoster.Kittens.Add(new KittenRosterEntryData { Name = "Bill", NameHash = 7 });
+        v.Parts.Seats.AddRange([new IVASeat { Name = "Pilot", AssignedKittenHash = 7 }, new IVASeat { Name = "Spare" }]);
+        var mod = Load();
+        var hud = HudOf(mod);
+        Frame(mod);
+        Frame(mod);
+        if (!Settings.CrewOpen) Assert.True(hud.Click("bar:toggle:bl"));
+        Frame(mod);
+        Assert.Contains("BILL", Drawn().Select(c => c.Text));
+        Assert.True(hud.Click("crew:move"));
+        Frame(mod);
+        Assert.True(hud.Click("crew:seat:0"));
+        Assert.Equal(7ul, v.Parts.Seats[1].AssignedKittenHash);
+        Frame(mod);
+        Assert.True(hud.Click("crew:eva"));
+        Assert.Same(v, EVADoor.Performed[^1].Item1);
+        v.NextCrewEvent = new CrewEvent { Stage = CrewStage.AutoThrow, Kitten = Universe.KittenRoster.Kittens[^1] };
+        Frame(mod, dt: 0.25);
+        Assert.Equal(2, PanelMenu.Entries.Single(e => e.Id == "spatialhud:bl").Alert());
+        mod.OnUnload();
+    }
+
+    [Fact]
     public void CornerPanelRowsSendInput()
     {
         Fly();
