@@ -18,7 +18,17 @@ using StarMap.API;
 
 var docs = Path.Combine(AppContext.BaseDirectory, "documents");
 Environment.SetEnvironmentVariable("SPATIALHUD_DOCUMENTS", docs);
-var frames = args.Length > 0 ? int.Parse(args[0]) : 5;
+// "scenario [film|play]" writes the mod's scenario request, flies no craft (the scenario spawns one),
+// runs in real time without printing frames, and stops at the scenario's end.
+var scenario = args.Length > 0 && args[0] == "scenario";
+var frames = scenario ? int.MaxValue : args.Length > 0 ? int.Parse(args[0]) : 5;
+var logFile = Path.Combine(docs, "logs", "SpatialHud.log");
+long logFrom = File.Exists(logFile) ? new FileInfo(logFile).Length : 0;
+if (scenario)
+{
+    Directory.CreateDirectory(Path.Combine(docs, "logs"));
+    File.WriteAllText(Path.Combine(docs, "logs", "spatialhud_scenario.txt"), args.Length > 1 ? args[1] : "stills");
+}
 
 // The game: a body, a craft in a circular orbit round it, a camera behind the craft, the stock gauges.
 foreach (var id in new[] { "Navball", "Telemetry", "Altitude", "Resources", "GameTime", "CrewPortraits" })
@@ -49,11 +59,11 @@ CrewClock.HasHazards = true;
 craft.LifeSupportForecast = new() { Kittens = 3, Level = LifeSupportLevel.Hardship, LimitName = "Water", LevelRemaining = new(7200),
     AirRemaining = new(90000), WaterRemaining = new(7200), FoodRemaining = new(200000), ScrubberRemaining = new(double.PositiveInfinity) };
 Universe.CurrentSystem = new StarSystem();
-Universe.CurrentSystem.All.AddRange([body, craft, station]);
+Universe.CurrentSystem.All.AddRange(scenario ? [body, station] : [body, craft, station]);
 var vp = new Viewport();
 vp.Camera = new Camera { Viewport = vp, Position = craft.Position - new double3(30, 0, 0) };
 KSA.Program.MainViewport = vp;
-KSA.Program.ControlledVehicle = craft;
+KSA.Program.ControlledVehicle = scenario ? null : craft;
 TimedAlert.CreateWarning("EXAMPLE ALERT", 60);
 
 // The loader: the marked class and its marked methods.
@@ -68,7 +78,7 @@ Call<StarMapAllModsLoadedAttribute>();
 
 var steps = new Dictionary<int, List<Action>>();
 void At(int f, Action a) { if (!steps.TryGetValue(f, out var l)) steps[f] = l = []; l.Add(a); }
-foreach (var arg in args.Skip(1))
+foreach (var arg in args.Skip(1).Where(_ => !scenario))
 {
     var colon = arg.IndexOf(':');
     var frame = int.Parse(arg[..colon]);
@@ -92,8 +102,15 @@ foreach (var arg in args.Skip(1))
 }
 
 const double dt = 1 / 60.0;
-for (var f = 1; f <= frames; f++)
+var done = false;
+for (var f = 1; f <= frames && !done; f++)
 {
+    if (scenario)
+    {
+        System.Threading.Thread.Sleep(16);
+        if (f % 60 == 0) PrintLog();
+    }
+    if (KSA.Program.ControlledVehicle is { } flown) vp.Camera.Position = flown.Position - new double3(30, 0, 0);
     if (steps.Remove(f, out var todo)) todo.ForEach(a => a());
     Universe.Time += dt;
     ImGui.NewFrame((float)dt);
@@ -103,6 +120,30 @@ for (var f = 1; f <= frames; f++)
         Alert.DrawCenteredAlertText(120f, text, 0xFFFFFF, 1f, out _, out _);
     CrewClock.Draw();
     Call<StarMapAfterGuiAttribute>(dt);
+    // The game takes what the mod put into its input buffers.
+    foreach (var e in InputEvents.TeleportInputBuffer)
+    {
+        e.Vehicle.Orbit = e.Orbit;
+        e.Vehicle.Position = e.Orbit.Parent.Position + e.Orbit.StateVectors.PositionCci;
+        e.Vehicle.NavBallData.Altitude = e.Orbit.StateVectors.PositionCci.Length() - e.Orbit.Parent.MeanRadius;
+        e.Vehicle.Props.Situation = Situation.Orbiting;
+        e.Vehicle.FlightPlan.Patches = [e.Orbit];
+    }
+    foreach (var e in InputEvents.FlightComputerInputBuffer)
+        if (e.EnumValue is FlightComputerAttitudeTrackTarget target)
+            (e.Vehicle.FlightComputer.AttitudeMode, e.Vehicle.FlightComputer.AttitudeTrackTarget) = (FlightComputerAttitudeMode.Track, target);
+        else if (e.EnumValue is FlightComputerAttitudeMode mode)
+            e.Vehicle.FlightComputer.AttitudeMode = mode;
+    foreach (var e in InputEvents.ChangeTargetBuffer) e.Vehicle.Target = e.Target;
+    foreach (var e in InputEvents.BurnUpdateBuffer) e.FlightComputer.Burn = e.Burn;
+    if (scenario)
+    {
+        Alert.Drawn.Clear();
+        InputEvents.FlightComputerInputBuffer.Clear(); InputEvents.BurnUpdateBuffer.Clear(); InputEvents.AutoWarpBuffer.Clear();
+        InputEvents.VehicleInputBuffer.Clear(); InputEvents.ChangeTargetBuffer.Clear(); InputEvents.TeleportInputBuffer.Clear();
+        ImGui.EndFrame();
+        continue;
+    }
     Console.WriteLine($"frame {f}{(ImGui.MouseDown ? " (mouse down)" : "")}");
     var cmds = ImGui.Background.Cmds.Concat(ImGui.Foreground.Cmds).ToList();
     // A text drawn several times over itself (its outline) is printed once.
@@ -111,7 +152,6 @@ for (var f = 1; f <= frames; f++)
     Console.WriteLine("  shapes: " + string.Join(", ", cmds.Where(c => c.Text == null).GroupBy(c => c.Kind).Select(g => $"{g.Key} {g.Count()}")));
     if (Alert.Drawn.Count > 0) Console.WriteLine("  game alerts drawn by the game: " + string.Join(" | ", Alert.Drawn));
     Alert.Drawn.Clear();
-    // The game takes what the mod put into its input buffers.
     foreach (var e in InputEvents.FlightComputerInputBuffer) Console.WriteLine($"  input: flight computer {e.EnumValue.GetType().Name}.{e.EnumValue}{(e.Toggle ? " (toggle)" : "")}");
     foreach (var e in InputEvents.BurnUpdateBuffer) Console.WriteLine($"  input: burn {(e.AddBurn ? "add" : "update")} at {e.Burn.Time.S:F0} s");
     foreach (var e in InputEvents.AutoWarpBuffer) Console.WriteLine($"  input: warp {(e.StopWarp ? "stop" : $"to {e.WarpToTime.S:F0} s")}");
@@ -125,8 +165,24 @@ for (var f = 1; f <= frames; f++)
 Console.WriteLine("stock gauges hidden: " + string.Join(", ", GaugeCanvas.AllCanvases.Where(c => !c.Enabled).Select(c => c.Id)));
 Call<StarMapUnloadAttribute>();
 Console.WriteLine("after unload, hidden: " + string.Join(", ", GaugeCanvas.AllCanvases.Where(c => !c.Enabled).Select(c => c.Id)));
-Console.WriteLine("log: " + Path.Combine(docs, "logs", "SpatialHud.log"));
+PrintLog();
+Console.WriteLine("log: " + logFile);
 Console.WriteLine("settings: " + Path.Combine(docs, "SpatialHud", "settings.txt"));
+
+// Prints what the mod logged since the last call; the scenario's end line stops the run.
+void PrintLog()
+{
+    if (!File.Exists(logFile)) return;
+    using var r = new FileStream(logFile, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
+    r.Seek(logFrom, SeekOrigin.Begin);
+    var text = new StreamReader(r).ReadToEnd();
+    logFrom += System.Text.Encoding.UTF8.GetByteCount(text);
+    foreach (var line in text.Split('\n', StringSplitOptions.RemoveEmptyEntries))
+    {
+        Console.WriteLine("  log: " + line.TrimEnd('\r'));
+        done |= line.Contains("SCENARIO END") || line.Contains("SCENARIO HANDOFF");
+    }
+}
 
 static float2 Point(string s)
 {

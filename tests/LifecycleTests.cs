@@ -167,6 +167,56 @@ public class LifecycleTests
     }
 
     [Fact]
+    public void AnotherModsScenarioRequestSuppressesTheHudUnlessItOnlySpawns()
+    {
+        var canvas = new GaugeCanvas("Altitude");
+        GaugeCanvas.AllCanvases.Add(canvas);
+        Fly();
+        var request = Path.Combine(Docs, "logs", "other_scenario.txt");
+        Directory.CreateDirectory(Path.GetDirectoryName(request)!);
+        File.WriteAllText(request, "ship spawn\n\n");
+        var mod = Load();
+        Frame(mod);
+        Assert.False(canvas.Enabled);
+        mod.OnUnload();
+        File.WriteAllText(request, "ship spawn\nburn 10\n");
+        mod = Load();
+        Frame(mod);
+        File.Delete(request);
+        Assert.True(canvas.Enabled);
+        Assert.DoesNotContain(Drawn(), c => c.Text != null);
+        Assert.Contains("SpatialHud stays off for this launch", File.ReadAllText(Path.Combine(Docs, "logs", "SpatialHud.log")));
+        mod.OnUnload();
+    }
+
+    [Fact]
+    public void ScenarioPlaySpawnsACraftSeatsAPilotAndHandsOff()
+    {
+        Universe.CurrentSystem = new StarSystem();
+        Universe.CurrentSystem.All.Add(new Astronomical { Id = "Earth", Mass = 5.972e24, MeanRadius = 6.371e6 });
+        Program.ControlledVehicle = null;
+        Universe.KittenRoster.Kittens.Clear();
+        Universe.KittenRoster.Kittens.Add(new KittenRosterEntryData { Name = "Pilot", NameHash = 42 });
+        var log = Path.Combine(Docs, "logs", "SpatialHud.log");
+        Directory.CreateDirectory(Path.GetDirectoryName(log)!);
+        File.WriteAllText(Path.Combine(Docs, "logs", "spatialhud_scenario.txt"), "play");
+        var mod = Load();
+        var until = DateTime.UtcNow.AddSeconds(60);
+        while (!File.ReadAllText(log).Contains("SCENARIO HANDOFF") && DateTime.UtcNow < until)
+        {
+            Frame(mod);
+            System.Threading.Thread.Sleep(20);
+        }
+        mod.OnUnload();
+        var text = File.ReadAllText(log);
+        Assert.Contains("SCENARIO HANDOFF", text);
+        Assert.Contains("TELEPORT to a 260000 m orbit", text);
+        var v = Assert.IsType<Vehicle>(Program.ControlledVehicle);
+        Assert.Contains(Universe.CurrentSystem.All, a => a == v);
+        Assert.Equal(42ul, v.Parts.Seats[0].AssignedKittenHash);
+    }
+
+    [Fact]
     public void CornerPanelRowsSendInput()
     {
         Fly();
