@@ -3,7 +3,7 @@
 // Usage: dotnet run --project example -- <frames> [<frame>:<x>,<y> | <frame>:<hit id>][><dx>,<dy>[+<n>]] ...
 // A mouse event moves the mouse there on its frame, presses on the next and releases on the one after;
 // with ">dx,dy" it drags by that much before the release, and "+n" after it holds n frames more.
-// A hit id is looked up in the previous frame.
+// A hit id is looked up in the previous frame, and again when the button goes down.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -88,7 +88,12 @@ foreach (var arg in args.Skip(1).Where(_ => !scenario))
     {
         ImGui.MousePos = Where(target);
         Console.WriteLine($"  mouse to {target} ({ImGui.MousePos.X}, {ImGui.MousePos.Y})");
-        At(frame + 1, () => ImGui.MouseDown = true);
+        // A panel under the pointer may lay itself out anew (names shown), so the id is looked up again.
+        At(frame + 1, () =>
+        {
+            if (!char.IsDigit(target[0])) ImGui.MousePos = Where(target);
+            ImGui.MouseDown = true;
+        });
         if (parts.Length > 1)
         {
             var hold = parts[1].Split('+');
