@@ -105,6 +105,10 @@ internal static class Alerts
     /// expanded list shows up to eight events; clicking a line activates its
     /// event or follows the return vessel.
     /// </summary>
+    /// <summary>A crew event's alert level: 2 at AutoThrow, 1 past Clear, else 0.</summary>
+    internal static int LevelOf(KSA.CrewEvent ev) => ev.Stage >= KSA.CrewStage.AutoThrow ? 2 :
+        ev.Stage != KSA.CrewStage.Clear ? 1 : 0;
+
     private static void DrawCrew()
     {
         // Reset first so that every early return leaves no stale box, push or level from a
@@ -119,8 +123,7 @@ internal static class Alerts
             if (p is KSA.Vehicle v && v.NextCrewEvent is {} ev) Events.Add(ev);
         Events.Sort(KSA.CrewCountdown.Comparison);
         foreach (var ev in Events)
-            CrewLevel = System.Math.Max(CrewLevel, ev.Stage >= KSA.CrewStage.AutoThrow ? 2 :
-                ev.Stage != KSA.CrewStage.Clear ? 1 : 0);
+            CrewLevel = System.Math.Max(CrewLevel, LevelOf(ev));
         // Hidden or empty clears the saved bounds, so the next shown list starts collapsed.
         // CrewLevel has already been computed, so it is still reported while hidden.
         if (CrewHidden) { _crewMin = _crewMax = Vector2.Zero; return; }

@@ -111,9 +111,13 @@ internal sealed partial class Hud
             ? _crew.Max(c => c.card.DoseRate / new SievertsPerSecond(1d)) * 3.6e6 : double.NaN;
     }
 
-    /// <summary>The crew panel's alert, as Alerts rates the crew clock: 2 at AutoThrow, 1 past Clear.</summary>
-    int CrewAlert() => _v.NextCrewEvent is { } ev
-        ? ev.Stage >= CrewStage.AutoThrow ? 2 : ev.Stage != CrewStage.Clear ? 1 : 0 : 0;
+    /// <summary>The crew panel's alert: this craft's crew event, rated as Alerts rates the crew clock.</summary>
+    int CrewAlert() => _v.NextCrewEvent is { } ev ? Alerts.LevelOf(ev) : 0;
+
+    /// <summary>Acceleration in m/s² divided by standard gravity, 9.80665, gives g.</summary>
+    double GUsed => _v.FlightComputer.TotalAcceleration / 9.80665;
+    /// <summary>The structural limit, or the flight computer's when that is zero or less.</summary>
+    double GLimit => _v.StructuralLoad.MaxGLoad > 0 ? _v.StructuralLoad.MaxGLoad : _v.FlightComputer.MaxGLoad;
 
     /// <summary>
     /// Round the craft: the horizon as a belt BeltDeg wide, sky above and ground below, and the
@@ -209,18 +213,18 @@ internal sealed partial class Hud
         float wing = NavBarWingLen * s / r, strip = 2 * NavBarShoulder * s / r;
         // Centred up and to the left of the ball, running clockwise from the left end.
         float a0 = -0.75f * MathF.PI - wing - strip * 0.5f, a1 = a0 + 2 * wing + strip;
-        _p.Band(_c, r, a0, a0 + wing, NavBarWing * s, Black, Chrome.BarBlack(Settings.NavBacking));
-        _p.Band(_c, r + (NavBarWing - NavBarThin) * 0.5f * s, a0 + wing, a1 - wing, NavBarThin * s, Black, Chrome.BarBlack(Settings.NavBacking));
-        _p.Band(_c, r, a1 - wing, a1, NavBarWing * s, Black, Chrome.BarBlack(Settings.NavBacking));
+        float fill = Chrome.BarBlack(Settings.NavBacking), edge = NavBarWing * 0.5f * s;
+        _p.Band(_c, r, a0, a0 + wing, NavBarWing * s, Black, fill);
+        _p.Band(_c, r + (NavBarWing - NavBarThin) * 0.5f * s, a0 + wing, a1 - wing, NavBarThin * s, Black, fill);
+        _p.Band(_c, r, a1 - wing, a1, NavBarWing * s, Black, fill);
         var lo = new Vector2(float.MaxValue);
         var hi = new Vector2(float.MinValue);
         for (int i = 0; i <= 8; i++)
-            foreach (float rr in new[] { r - NavBarWing * 0.5f * s, r + NavBarWing * 0.5f * s })
-            {
-                var q = OnRim(a0 + (a1 - a0) * i / 8, rr);
-                lo = Vector2.Min(lo, q);
-                hi = Vector2.Max(hi, q);
-            }
+        {
+            float a = a0 + (a1 - a0) * i / 8;
+            lo = Vector2.Min(lo, Vector2.Min(OnRim(a, r - edge), OnRim(a, r + edge)));
+            hi = Vector2.Max(hi, Vector2.Max(OnRim(a, r - edge), OnRim(a, r + edge)));
+        }
         _navBarBox = new Chrome.Spot(lo, hi);
         var mid = OnRim(-0.75f * MathF.PI, r);
         var half = new Vector2(NavBarShoulder, NavBarShoulder) * s;
@@ -235,8 +239,7 @@ internal sealed partial class Hud
         Measure("nav");
         float r = _rs * 1.045f + 8f * _ts;
         const float a0 = MathF.PI * 0.8f, sweep = MathF.PI * 0.4f;
-        double g = _v.FlightComputer.TotalAcceleration / 9.80665;
-        double gMax = _v.StructuralLoad.MaxGLoad > 0 ? _v.StructuralLoad.MaxGLoad : _v.FlightComputer.MaxGLoad;
+        double g = GUsed, gMax = GLimit;
         double dv = _v.NavBallData.DeltaV, total = _v.Parts.PerformanceSequences.TotalDeltaV;
         Gauge(r, a0, sweep, gMax > 0 ? (float)(g / gMax) : 0f, Nose, true, g > 0.01);
         Ticks(r - 3f * _ts, r + 3f * _ts, a0, sweep, [0.25f, 0.5f, 0.75f, 0.9f], 0.6f);

@@ -282,12 +282,10 @@ internal sealed partial class Hud
             var left = _aBL.X;
             var bx = left + MeterX * _ts;
             var len = MeterLen * _ts;
-            // Acceleration in m/s² divided by standard gravity, 9.80665, gives g.
-            var gUsed = _v.FlightComputer.TotalAcceleration / 9.80665;
+            var gUsed = GUsed;
             var struc = _v.StructuralLoad;
-            // The structural limit is preferred; the flight computer's limit is used only when
-            // that is zero or less. With neither above zero the g tape is not drawn.
-            var gMax = struc.MaxGLoad > 0 ? struc.MaxGLoad : _v.FlightComputer.MaxGLoad;
+            // With neither limit above zero the g tape is not drawn.
+            var gMax = GLimit;
             if (gMax > 0 && double.IsFinite(gUsed))
             {
                 // The limiter sits at 90% of max, the reading turns to warning at
