@@ -141,32 +141,13 @@ for (var f = 1; f <= frames && !done; f++)
             e.Vehicle.FlightComputer.AttitudeMode = mode;
     foreach (var e in InputEvents.ChangeTargetBuffer) e.Vehicle.Target = e.Target;
     foreach (var e in InputEvents.BurnUpdateBuffer) e.FlightComputer.Burn = e.Burn;
-    if (scenario)
-    {
-        Alert.Drawn.Clear();
-        InputEvents.FlightComputerInputBuffer.Clear(); InputEvents.BurnUpdateBuffer.Clear(); InputEvents.AutoWarpBuffer.Clear();
-        InputEvents.VehicleInputBuffer.Clear(); InputEvents.ChangeTargetBuffer.Clear(); InputEvents.TeleportInputBuffer.Clear();
-        ImGui.EndFrame();
-        continue;
-    }
-    Console.WriteLine($"frame {f}{(ImGui.MouseDown ? " (mouse down)" : "")}");
-    var cmds = ImGui.Background.Cmds.Concat(ImGui.Foreground.Cmds).ToList();
-    // A text drawn several times over itself (its outline) is printed once.
-    var texts = cmds.Where(c => c.Text != null).Select(c => c.Text!).ToList();
-    Console.WriteLine("  texts: " + string.Join(" | ", texts.Where((t, i) => i == 0 || texts[i - 1] != t)));
-    Console.WriteLine("  shapes: " + string.Join(", ", cmds.Where(c => c.Text == null).GroupBy(c => c.Kind).Select(g => $"{g.Key} {g.Count()}")));
-    if (Alert.Drawn.Count > 0) Console.WriteLine("  game alerts drawn by the game: " + string.Join(" | ", Alert.Drawn));
+    if (!scenario) Print(f);
     Alert.Drawn.Clear();
-    foreach (var e in InputEvents.FlightComputerInputBuffer) Console.WriteLine($"  input: flight computer {e.EnumValue.GetType().Name}.{e.EnumValue}{(e.Toggle ? " (toggle)" : "")}");
-    foreach (var e in InputEvents.BurnUpdateBuffer) Console.WriteLine($"  input: burn {(e.AddBurn ? "add" : "update")} at {e.Burn.Time.S:F0} s");
-    foreach (var e in InputEvents.AutoWarpBuffer) Console.WriteLine($"  input: warp {(e.StopWarp ? "stop" : $"to {e.WarpToTime.S:F0} s")}");
-    foreach (var e in InputEvents.VehicleInputBuffer) Console.WriteLine($"  input: vehicle {e.Action} {e.KeyAction}");
-    foreach (var e in InputEvents.ChangeTargetBuffer) Console.WriteLine($"  input: target {e.Target.Id}");
-    foreach (var e in InputEvents.TeleportInputBuffer) Console.WriteLine($"  input: teleport {e.Vehicle.Id}");
     InputEvents.FlightComputerInputBuffer.Clear(); InputEvents.BurnUpdateBuffer.Clear(); InputEvents.AutoWarpBuffer.Clear();
     InputEvents.VehicleInputBuffer.Clear(); InputEvents.ChangeTargetBuffer.Clear(); InputEvents.TeleportInputBuffer.Clear();
     ImGui.EndFrame();
 }
+
 Console.WriteLine("stock gauges hidden: " + string.Join(", ", GaugeCanvas.AllCanvases.Where(c => !c.Enabled).Select(c => c.Id)));
 Call<StarMapUnloadAttribute>();
 Console.WriteLine("after unload, hidden: " + string.Join(", ", GaugeCanvas.AllCanvases.Where(c => !c.Enabled).Select(c => c.Id)));
@@ -189,6 +170,23 @@ void PrintLog()
     }
 }
 
+// What a frame drew and the input the mod sent.
+static void Print(int f)
+{
+    Console.WriteLine($"frame {f}{(ImGui.MouseDown ? " (mouse down)" : "")}");
+    var cmds = ImGui.Background.Cmds.Concat(ImGui.Foreground.Cmds).ToList();
+    // A text drawn several times over itself (its outline) is printed once.
+    var texts = cmds.Where(c => c.Text != null).Select(c => c.Text!).ToList();
+    Console.WriteLine("  texts: " + string.Join(" | ", texts.Where((t, i) => i == 0 || texts[i - 1] != t)));
+    Console.WriteLine("  shapes: " + string.Join(", ", cmds.Where(c => c.Text == null).GroupBy(c => c.Kind).Select(g => $"{g.Key} {g.Count()}")));
+    if (Alert.Drawn.Count > 0) Console.WriteLine("  game alerts drawn by the game: " + string.Join(" | ", Alert.Drawn));
+    foreach (var e in InputEvents.FlightComputerInputBuffer) Console.WriteLine($"  input: flight computer {e.EnumValue.GetType().Name}.{e.EnumValue}{(e.Toggle ? " (toggle)" : "")}");
+    foreach (var e in InputEvents.BurnUpdateBuffer) Console.WriteLine($"  input: burn {(e.AddBurn ? "add" : "update")} at {e.Burn.Time.S:F0} s");
+    foreach (var e in InputEvents.AutoWarpBuffer) Console.WriteLine($"  input: warp {(e.StopWarp ? "stop" : $"to {e.WarpToTime.S:F0} s")}");
+    foreach (var e in InputEvents.VehicleInputBuffer) Console.WriteLine($"  input: vehicle {e.Action} {e.KeyAction}");
+    foreach (var e in InputEvents.ChangeTargetBuffer) Console.WriteLine($"  input: target {e.Target.Id}");
+    foreach (var e in InputEvents.TeleportInputBuffer) Console.WriteLine($"  input: teleport {e.Vehicle.Id}");
+}
 static float2 Point(string s)
 {
     var xy = s.Split(',');
