@@ -14,8 +14,9 @@ namespace SpatialHud;
 internal static partial class Scenario
 {
     /// <summary>
-    /// A craft with one free seat, landed on the system's first body, added to the system and
-    /// flown; step 0 then finds it as the controlled vehicle.
+    /// A craft with one free seat, two tanks and two stages (the next with an engine), landed on
+    /// the system's first body, added to the system and flown; step 0 then finds it as the
+    /// controlled vehicle.
     /// </summary>
     static void Spawn()
     {
@@ -27,6 +28,10 @@ internal static partial class Scenario
         v.Orbit = Orbit.CreateFromStateCci(home, Universe.GetElapsedTime(), up, default, 0);
         v.Props.Situation = Situation.Landed;
         v.Parts.Seats.Add(new IVASeat { Name = "Pilot" });
+        v.Parts.Resources.AddRange([new() { Name = "LOX", Mass = 1800, Capacity = 2400 }, new() { Name = "RP-1", Mass = 700, Capacity = 1000 }]);
+        v.Parts.SequenceList.Sequences = [new() { Number = 1, Slots = [(new EngineController(), new Part())] },
+            new() { Number = 2, Slots = [(new Decoupler(), new Part())] }];
+        v.Parts.PerformanceSequences = new() { TotalDeltaV = 1500, PerformanceSequences = [new() { Isp = 320, Twr = 1.2, DeltaV = 1500 }, new()] };
         system.All.Add(v);
         Program.ControlledVehicle = v;
         Log.Info($"SPAWN craft '{v.Id}' on '{home.Id}'");
