@@ -435,6 +435,7 @@ sealed partial class Hud
             case "rin": _p.Circle(c, r, col, a, 1.1f, 0); foreach (var (x, y) in new[] { (1, 1), (1, -1), (-1, 1), (-1, -1) }) L(x * 0.7f, y * 0.7f, x * 0.25f, y * 0.25f); break;
             case "tgt": for (int k = 0; k < 8; k += 2) _p.Arc(c, r * 1.15f, k * MathF.PI / 4, (k + 1) * MathF.PI / 4, col, a, 1.1f); _p.Disc(c, 1.3f, col, a); break;
             case "mnv": L(0, -1.3f, 1.1f, 0); L(1.1f, 0, 0, 1.3f); L(0, 1.3f, -1.1f, 0); L(-1.1f, 0, 0, -1.3f); break;
+            case "path": _p.Circle(c, r * 0.6f, col, a, 1.1f, 0); L(-0.6f, 0, -1.6f, 0); L(0.6f, 0, 1.6f, 0); L(0, -0.6f, 0, -1.3f); break;
         }
     }
 

@@ -1,5 +1,6 @@
 /*
- * The nav sphere: the belts round the craft, the ball with its grid, markers and nose, and the
+ * The nav sphere: the belts round the craft, the ball with its grid, markers (in airplane mode the
+ * pitch ladder, bank and flight path instead of the orbit's) and nose, and the
  * rim readouts on its left (engine), right (tanks) and top (frame, heading, pitch, altitude and
  * speed), plus Gather, which refreshes the slow lists (tanks, stages, events, dose) four times a
  * second. The small structs here carry what the helpers in Hud.5.cs take by ref.
@@ -165,14 +166,23 @@ internal sealed partial class Hud
         {
             double3 Cce(double3 d) => Double3Ex.Transform(Double3Ex.Normalized(d), body.GetCci2Cce());
             var pro = Cce(sv.VelocityCci);
-            var rout = Cce(sv.PositionCci);
-            var nml = Cce(double3.Cross(sv.PositionCci, sv.VelocityCci));
-            _marks.Add(new("pro", pro, Pro, "PROGRADE", FlightComputerAttitudeTrackTarget.ProgradeVelocity, "PRO", "GRADE"));
-            _marks.Add(new("ret", -pro, Pro, "RETROGRADE", FlightComputerAttitudeTrackTarget.RetrogradeVelocity, "RETRO", "GRADE"));
-            _marks.Add(new("nml", nml, Nml, "NORMAL", FlightComputerAttitudeTrackTarget.Normal, "NOR", "MAL"));
-            _marks.Add(new("anml", -nml, Nml, "ANTI-NORMAL", FlightComputerAttitudeTrackTarget.AntiNormal, "ANTI", "NORMAL"));
-            _marks.Add(new("rout", rout, Rad, "RADIAL OUT", FlightComputerAttitudeTrackTarget.RadialOut, "RAD", "OUT"));
-            _marks.Add(new("rin", -rout, Rad, "RADIAL IN", FlightComputerAttitudeTrackTarget.RadialIn, "RAD", "IN"));
+            // An airplane gets its flight path where a rocket gets the orbit's markers.
+            if (Settings.Plane)
+            {
+                var path = Pt(pro, out float pd);
+                if (!Hidden(path, pd)) Icon(path, "path", Pro, Fade(pd, 0.3f));
+            }
+            else
+            {
+                var rout = Cce(sv.PositionCci);
+                var nml = Cce(double3.Cross(sv.PositionCci, sv.VelocityCci));
+                _marks.Add(new("pro", pro, Pro, "PROGRADE", FlightComputerAttitudeTrackTarget.ProgradeVelocity, "PRO", "GRADE"));
+                _marks.Add(new("ret", -pro, Pro, "RETROGRADE", FlightComputerAttitudeTrackTarget.RetrogradeVelocity, "RETRO", "GRADE"));
+                _marks.Add(new("nml", nml, Nml, "NORMAL", FlightComputerAttitudeTrackTarget.Normal, "NOR", "MAL"));
+                _marks.Add(new("anml", -nml, Nml, "ANTI-NORMAL", FlightComputerAttitudeTrackTarget.AntiNormal, "ANTI", "NORMAL"));
+                _marks.Add(new("rout", rout, Rad, "RADIAL OUT", FlightComputerAttitudeTrackTarget.RadialOut, "RAD", "OUT"));
+                _marks.Add(new("rin", -rout, Rad, "RADIAL IN", FlightComputerAttitudeTrackTarget.RadialIn, "RAD", "IN"));
+            }
             if (_v.Target is { } t && t.Parent == body)
                 _marks.Add(new("tgt", Cce(t.Position - _v.Position), Tgt, "TARGET " + t.Id.ToUpperInvariant(),
                     FlightComputerAttitudeTrackTarget.Target, "TGT", ""));
@@ -192,6 +202,7 @@ internal sealed partial class Hud
                 _late.Add((at + new Vector2(0, 12f * _ts), 1f, 0.5f, [(m.Name, m.Col, 9f)]));
         }
 
+        if (Settings.Plane) Attitude();
         var nose = Pt(NoseDir, out float nd);
         if (nd < 0.5f)
         {
@@ -265,15 +276,42 @@ internal sealed partial class Hud
         }
     }
 
+    /// <summary>
+    /// Airplane mode on the ball: a pitch ladder across the nose's heading, a rung every 10 degrees
+    /// with its angle, and the bank, the roll of the helm's y and z axes against the ball's down,
+    /// as a pointer inside the rim.
+    /// </summary>
+    void Attitude()
+    {
+        var inv = CultureInfo.InvariantCulture;
+        double heading = NoseHeading;
+        for (int e = -80; e <= 80; e += 10)
+        {
+            if (e == 0) continue;
+            Seg(Nav(heading - 6, e), Nav(heading + 6, e), Nose, 0.8f);
+            var at = Pt(Nav(heading + 8, e), out float d);
+            if (!Hidden(at, d)) _p.Text(at, e.ToString(inv), Nose, Fade(d, 0.3f), 9f * _ts);
+        }
+        var down = -Nav(0, 90);
+        _bank = Math.Atan2(double3.Dot(Double3Ex.Transform(double3.UnitY, _helm2Cce), down),
+            double3.Dot(Double3Ex.Transform(double3.UnitZ, _helm2Cce), down)) / DegD;
+        float a = -MathF.PI / 2 + (float)(_bank * DegD), r = _rs * 0.97f;
+        _p.Triangle(OnRim(a, r - 10f * _ts), OnRim(a - 6f * _ts / r, r), OnRim(a + 6f * _ts / r, r), Nose, 1f);
+        _p.Text(OnRim(a, r - 20f * _ts), (_bank < 0 ? "" : "+") + _bank.ToString("F0", inv) + "\u00b0", Nose, 1f, 10f * _ts, 0.5f);
+    }
+
     /// <summary>Where the craft points, in the ball's frame: the helm's x axis.</summary>
     double3 NoseDir => Double3Ex.Transform(double3.UnitX, _helm2Cce);
+
+    /// <summary>The nose's heading on the ball in degrees, -180 to 180.</summary>
+    double NoseHeading => Math.Atan2(double3.Dot(NoseDir, Nav(90, 0)), double3.Dot(NoseDir, Nav(0, 0))) / DegD;
 
     /// <summary>Above the ball: the nose's heading and pitch on the ball, then altitude and speed.</summary>
     void RimTop()
     {
         Measure("nav");
         var nose = NoseDir;
-        double heading = Math.Atan2(double3.Dot(nose, Nav(90, 0)), double3.Dot(nose, Nav(0, 0))) / DegD;
+        double heading = NoseHeading;
         double pitch = Math.Asin(Math.Clamp(double3.Dot(nose, Nav(0, 90)), -1, 1)) / DegD;
         if (heading < 0) heading += 360;
         var inv = CultureInfo.InvariantCulture;

@@ -141,6 +141,26 @@ public class LifecycleTests
     }
 
     [Fact]
+    public void AirplaneModeDrawsLadderAndBankInsteadOfOrbitMarkers()
+    {
+        var v = Fly();
+        // Rolled 30 degrees right, with the ball's frame held level.
+        v.Helm2Cce = doubleQuat.CreateFromAxisAngle(double3.UnitX, Math.PI / 6);
+        v.NavBallData.Navball2Helm = doubleQuat.CreateFromAxisAngle(double3.UnitX, -Math.PI / 6);
+        var mod = Load();
+        var hud = HudOf(mod);
+        Frame(mod);
+        Assert.True(hud.Click("btn:plane"));
+        Frame(mod);
+        Assert.Superset(new[] { "-10", "10", "80", "+30\u00b0" }.ToHashSet(), Drawn().Select(c => c.Text).ToHashSet());
+        Assert.DoesNotContain(hud.Hits, h => h.Id.StartsWith("mark:"));
+        Assert.True(hud.Click("btn:rocket"));
+        Frame(mod);
+        Assert.Contains(hud.Hits, h => h.Id == "mark:pro");
+        mod.OnUnload();
+    }
+
+    [Fact]
     public void CrewPanelMovesAKittenSendsEvaAndRaisesItsAlert()
     {
         var v = Fly();
