@@ -99,16 +99,16 @@ internal static class Alerts
         size = new float2(size_, px);
     }
 
+    /// <summary>A crew event's alert level: 2 at AutoThrow, 1 past Clear, else 0.</summary>
+    internal static int LevelOf(KSA.CrewEvent ev) => ev.Stage >= KSA.CrewStage.AutoThrow ? 2 :
+        ev.Stage != KSA.CrewStage.Clear ? 1 : 0;
+
     /// <summary>
     /// The crew clock in the HUD's look: each vehicle's next crew event, the
     /// soonest first, then the line back to the return vessel. Hovering an
     /// expanded list shows up to eight events; clicking a line activates its
     /// event or follows the return vessel.
     /// </summary>
-    /// <summary>A crew event's alert level: 2 at AutoThrow, 1 past Clear, else 0.</summary>
-    internal static int LevelOf(KSA.CrewEvent ev) => ev.Stage >= KSA.CrewStage.AutoThrow ? 2 :
-        ev.Stage != KSA.CrewStage.Clear ? 1 : 0;
-
     private static void DrawCrew()
     {
         // Reset first so that every early return leaves no stale box, push or level from a
