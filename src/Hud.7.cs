@@ -284,7 +284,7 @@ internal sealed partial class Hud
     void Attitude()
     {
         var inv = CultureInfo.InvariantCulture;
-        double heading = NoseHeading;
+        double heading = HeadingOf(NoseDir);
         for (int e = -80; e <= 80; e += 10)
         {
             if (e == 0) continue;
@@ -303,15 +303,15 @@ internal sealed partial class Hud
     /// <summary>Where the craft points, in the ball's frame: the helm's x axis.</summary>
     double3 NoseDir => Double3Ex.Transform(double3.UnitX, _helm2Cce);
 
-    /// <summary>The nose's heading on the ball in degrees, -180 to 180.</summary>
-    double NoseHeading => Math.Atan2(double3.Dot(NoseDir, Nav(90, 0)), double3.Dot(NoseDir, Nav(0, 0))) / DegD;
+    /// <summary>A direction's heading on the ball in degrees, -180 to 180.</summary>
+    double HeadingOf(double3 d) => Math.Atan2(double3.Dot(d, Nav(90, 0)), double3.Dot(d, Nav(0, 0))) / DegD;
 
     /// <summary>Above the ball: the nose's heading and pitch on the ball, then altitude and speed.</summary>
     void RimTop()
     {
         Measure("nav");
         var nose = NoseDir;
-        double heading = NoseHeading;
+        double heading = HeadingOf(nose);
         double pitch = Math.Asin(Math.Clamp(double3.Dot(nose, Nav(0, 90)), -1, 1)) / DegD;
         if (heading < 0) heading += 360;
         var inv = CultureInfo.InvariantCulture;
