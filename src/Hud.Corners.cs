@@ -38,7 +38,7 @@ internal sealed partial class Hud
         var attitudeTracking = !manual && fc.AttitudeTrackTarget is not FlightComputerAttitudeTrackTarget.Disabled and not FlightComputerAttitudeTrackTarget.Target && _v.IsSet(fc.AttitudeTrackTarget);
         // Keep the last live target so the TARGET row can offer it again once tracking is off.
         if (attitudeTracking) _lastTarget = fc.AttitudeTrackTarget;
-        var rcs = fc.RCSMode == FlightComputerRCSMode.Disabled;
+        var rcs = fc.RCSMode != FlightComputerRCSMode.Disabled;
         var burn = fc.BurnMode == FlightComputerBurnMode.Automatic;
         // Each row is (caption, highlighted, locked out, hit key, action). An empty caption is a
         // divider that is drawn but never clickable.

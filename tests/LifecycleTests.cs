@@ -239,11 +239,21 @@ public class LifecycleTests
     [Fact]
     public void CornerPanelRowsSendInput()
     {
-        Fly();
+        var v = Fly();
         var mod = Load();
         var hud = HudOf(mod);
         Frame(mod);
         Frame(mod);
+        // The RCS row is lit (drawn in white) only while RCS is on.
+        bool Lit()
+        {
+            var h = hud.Hits.Single(h => h.Id == "ctl:RCS");
+            return Drawn().Any(c => c.Text == "RCS" && c.Col is { R: 255, G: 255, B: 255 } && c.Pts[0].X >= h.Min.X && c.Pts[0].X <= h.Max.X && c.Pts[0].Y >= h.Min.Y && c.Pts[0].Y <= h.Max.Y);
+        }
+        Assert.False(Lit());
+        v.FlightComputer.RCSMode = FlightComputerRCSMode.Enabled;
+        Frame(mod);
+        Assert.True(Lit());
         InputEvents.FlightComputerInputBuffer.Clear();
         Assert.True(hud.Click("ctl:RCS"));
         var sent = Assert.Single(InputEvents.FlightComputerInputBuffer);
