@@ -371,11 +371,11 @@ sealed partial class Hud
             Vector2 P(double x) => _c + (_sR * (float)(x * nx - s * ny) + _sU * (float)(x * ny + s * nx)) * rr;
         }
         // North arc one way, south arc back: one loop.
-        Span<Vector2> disc_ = stackalloc Vector2[96]; int dn = 0;
+        Span<Vector2> planet = stackalloc Vector2[96]; int dn = 0;
         // 49 north points plus south's 47 inner points fill exactly the 96 slots.
-        for (int k = 0; k <= 48; k++) disc_[dn++] = north[k];
-        for (int k = 47; k >= 1; k--) disc_[dn++] = south[k];
-        _p.Fill(disc_[..dn], BackGround, alpha);
+        for (int k = 0; k <= 48; k++) planet[dn++] = north[k];
+        for (int k = 47; k >= 1; k--) planet[dn++] = south[k];
+        _p.Fill(planet[..dn], BackGround, alpha);
     }
 
     // ---- projection onto the fitted ball circle -------------------------------------------------

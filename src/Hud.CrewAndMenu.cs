@@ -36,7 +36,7 @@ internal sealed partial class Hud
         {
             // An astronaut missing from the roster adds nothing, so the panel then returns at the
             // empty check below.
-            var own = Universe.KittenRoster.Find(((Astronomical)astronaut).Id);
+            var own = Universe.KittenRoster.Find(astronaut.Id);
             if (own != null) _crew.Add((own, null, astronaut));
         }
         else
@@ -132,7 +132,7 @@ internal sealed partial class Hud
             }
             else if (crewEva != null)
             {
-                var own = ((Vehicle)crewEva).LifeSupportForecast;
+                var own = crewEva.LifeSupportForecast;
                 word = SuitText(own);
                 dim = own.Level switch
                 {
@@ -200,7 +200,6 @@ internal sealed partial class Hud
         // Count - 1.
         var (kitten, seat, _) = _crew[_crewSel];
         {
-            y = readY;
             _p.Text(new Vector2(bodyX, y), kitten.Name.ToUpperInvariant(), Ink, size: 11f * _ts);
             y += lineStep;
             if (Universe.Rules.Radiation)
@@ -438,7 +437,7 @@ internal sealed partial class Hud
         var inner = _rs * 1.045f + 25f * _ts + ringStep * 1.45f;
         // Half the angle, in radians, that each row may fill. The arc length available to a row is
         // 2 × halfSpan × its radius.
-        var halfSpan = 0.6632251f;
+        var halfSpan = 38 * Deg;
         var groups = new List<(string Label, Rgb Colour, List<MenuItem> Items)>();
         if (!settings)
         {

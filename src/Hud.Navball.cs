@@ -3,7 +3,7 @@
  * pitch ladder, bank and flight path instead of the orbit's) and nose, and the
  * rim readouts on its left (engine), right (tanks) and top (frame, heading, pitch, altitude and
  * speed), plus Gather, which refreshes the slow lists (tanks, stages, events, dose) four times a
- * second. The small structs here carry what the helpers in Hud.5.cs take by ref.
+ * second. The small structs here carry what the helpers in Hud.State.cs take by ref.
  */
 #nullable enable
 

@@ -18,7 +18,6 @@ using Brutal.ImGuiApi;
 using KSA;
 using StarMap.API;
 using static Brutal.ImGuiApi.ImGui;
-using DColor = Brutal.Numerics.double3;
 
 namespace SpatialHud;
 
@@ -115,7 +114,7 @@ internal sealed partial class Hud
         new(240, 160, 192), new(200, 224, 128)];
 
     // the radius at apoapsis, or 0 when the orbit is not bound
-    double ApoapsisRadius((DColor pos, DColor vel) o, ref BallView a)
+    double ApoapsisRadius((double3 pos, double3 vel) o, ref BallView a)
     {
         // Specific orbital energy is v²/2 − μ/r, with r floored at 1 so a position at the centre
         // cannot divide by zero.
@@ -126,7 +125,7 @@ internal sealed partial class Hud
         if (!(energy < 0)) return 0;
         // Semi-major axis a = −μ/(2ε), positive because ε is negative here.
         double sma = -a.mu / (2 * energy);
-        double h2 = DColor.Cross(o.pos, o.vel).LengthSquared();
+        double h2 = double3.Cross(o.pos, o.vel).LengthSquared();
         // Eccentricity is sqrt(1 + 2εh²/μ²), floored at 0 against rounding, and apoapsis is
         // a(1+e); for μ=1, r=1, v=1 this gives ε=−0.5, a=1, e=0 and a radius of 1.
         return sma * (1 + Math.Sqrt(Math.Max(0, 1 + 2 * energy * h2 / (a.mu * a.mu))));
@@ -136,9 +135,9 @@ internal sealed partial class Hud
     /// Takes the offset from the centre along the right and up axes, negates the up part because
     /// screen y grows downward, scales by `k` and shifts to `c2`.
     /// </summary>
-    Vector2 Project(DColor q, ref BallView a) => a.c2 + new Vector2(
-        (float)DColor.Dot(q - a.centre, a.right),
-        -(float)DColor.Dot(q - a.centre, a.up)) * a.k;
+    Vector2 Project(double3 q, ref BallView a) => a.c2 + new Vector2(
+        (float)double3.Dot(q - a.centre, a.right),
+        -(float)double3.Dot(q - a.centre, a.up)) * a.k;
 
     /// <summary>
     /// Accepts points up to 2% beyond the dial radius, so marks right on the rim still count.
@@ -146,22 +145,22 @@ internal sealed partial class Hud
     bool OnDial(Vector2 q, ref BallView a) => Vector2.Distance(q, a.c2) <= a.dial * 1.02f;
 
     // whether a place lies in the planet's shadow
-    bool Shadowed(DColor place, ref BallView a) {
+    bool Shadowed(double3 place, ref BallView a) {
         if (!a.haveSun) return false;
         // The component of the place along the sun direction; negative means it is on the far side
         // of the planet from the sun.
-        double d = DColor.Dot(place, a.sun);
+        double d = double3.Dot(place, a.sun);
         if (!(d < 0)) return false;
         // The shadow is treated as a cylinder: the distance from the sun line (exact when `a.sun`
         // is unit length) must be under the planet radius.
         return (place - a.sun * d).Length() < a.radius;
     }
 
-    void DrawOrbit((DColor pos, DColor vel) o, Rgb col, bool dashed, string name, ref BallView a)
+    void DrawOrbit((double3 pos, double3 vel) o, Rgb col, bool dashed, string name, ref BallView a)
     {
         // 96 segments, or 97 samples, over the whole sweep of true anomaly.
         const int steps = 96;
-        DColor h = DColor.Cross(o.pos, o.vel);           // orbit normal
+        double3 h = double3.Cross(o.pos, o.vel);           // orbit normal
         double l = h.Length();
         double r = o.pos.Length();
         // Near-zero angular momentum (a radial or stalled path) or a position at the centre gives
@@ -169,15 +168,15 @@ internal sealed partial class Hud
         if (l <= 1e-3 || r <= 1.0) return;
         // Eccentricity vector v×h/μ − r/|r|, which points toward periapsis and whose length is the
         // eccentricity.
-        DColor e = DColor.Cross(o.vel, h) / a.mu - o.pos / r;
+        double3 e = double3.Cross(o.vel, h) / a.mu - o.pos / r;
         double ecc = e.Length();
         // Semi-latus rectum p = h²/μ, used in the conic radius p/(1 + e cos θ).
         double p = l * l / a.mu;
         // A near-circular orbit has no periapsis direction, so the current position direction
         // stands in as the reference.
-        DColor peri = ecc > 1e-6 ? e / ecc : o.pos / r;
+        double3 peri = ecc > 1e-6 ? e / ecc : o.pos / r;
         // Lies in the orbit plane at right angles to `peri`, so `peri` and `side` span the plane.
-        DColor side = DColor.Cross(h / l, peri);
+        double3 side = double3.Cross(h / l, peri);
         // Ellipses sweep ±π; near-parabolic and hyperbolic paths stop 0.02 rad short of the
         // asymptote angle acos(−1/e), e.g. e=2 gives acos(−0.5)=2.094, so the sweep is ±2.074.
         double half = ecc < 0.999 ? Math.PI
@@ -192,7 +191,7 @@ internal sealed partial class Hud
             // A near-zero denominator means the radius runs off toward infinity, so the line is
             // broken instead of joined.
             if (rd <= 1e-6) { havePrev = false; continue; }
-            DColor pos = (peri * Math.Cos(ta) + side * Math.Sin(ta)) * (p / rd);
+            double3 pos = (peri * Math.Cos(ta) + side * Math.Sin(ta)) * (p / rd);
             Vector2 q = Project(pos, ref a);
             // Off-dial points break the line, so no segment crosses the dial edge.
             if (!OnDial(q, ref a)) { havePrev = false; continue; }
@@ -217,7 +216,7 @@ internal sealed partial class Hud
         if (a.names) _p.Text(at + new Vector2(0, -9 * a.s), name, col, size: 8.5f * a.s, align: 0.5f);
     }
 
-    void DrawPoint(DColor dir, double r, string name, ref BallView a)
+    void DrawPoint(double3 dir, double r, string name, ref BallView a)
     {
         Vector2 at = Project(dir * r, ref a);
         // With `a.closed` set, the point is drawn even when it projects off the dial.
@@ -233,7 +232,7 @@ internal sealed partial class Hud
     /// The same conic radius as in `DrawOrbit`, but using the periapsis axis, side axis, semi-latus
     /// rectum and eccentricity stored in the `BallView`.
     /// </summary>
-    DColor ConicPoint(double ta, ref BallView a) => a.peri * (Math.Cos(ta) * a.semiLatus / (1 + a.ecc * Math.Cos(ta)))
+    double3 ConicPoint(double ta, ref BallView a) => a.peri * (Math.Cos(ta) * a.semiLatus / (1 + a.ecc * Math.Cos(ta)))
         + a.side * (Math.Sin(ta) * a.semiLatus / (1 + a.ecc * Math.Cos(ta)));
 
     // what a dot outside the dial is edged by
@@ -451,8 +450,8 @@ internal sealed partial class Hud
         if (col0.names) _p.Text(col0.at + new Vector2(col0.xr, yy * col0.s), name, Dim, size: 8.5f * col0.s, align: 1);
     }
 
-    Vector2 Flat(DColor d, ref SideColumn side) =>
-        new((float)DColor.Dot(d, side.mine.Y), (float)DColor.Dot(d, side.mine.Z));
+    Vector2 Flat(double3 d, ref SideColumn side) =>
+        new((float)double3.Dot(d, side.mine.Y), (float)double3.Dot(d, side.mine.Z));
 
     void SideRow(float yy, string value, Rgb col, string name, ref SideColumn side, float size = 11.5f)
     {

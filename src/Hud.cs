@@ -347,10 +347,10 @@ internal sealed partial class Hud
                     var lo = new Vector2(at.X - wide * anchorX - 3, at.Y - 8 * _ts);
                     var hi = lo + new Vector2(wide + 6, tall);
                     float down = float.NaN;
-                    foreach (var said1 in said)
-                        if (lo.X < said1.max.X && hi.X > said1.min.X
-                            && lo.Y < said1.max.Y && hi.Y > said1.min.Y)
-                        { down = said1.max.Y + 9 * _ts; break; }
+                    foreach (var box in said)
+                        if (lo.X < box.max.X && hi.X > box.min.X
+                            && lo.Y < box.max.Y && hi.Y > box.min.Y)
+                        { down = box.max.Y + 9 * _ts; break; }
                     if (float.IsNaN(down)) { said.Add((lo, hi)); break; }
                     at.Y = down;
                 }
@@ -726,16 +726,16 @@ internal sealed partial class Hud
         const float rad = 0.36f, a0 = 100f, a1 = 385f;
         for (int i = 0; i <= 28; i++)
         {
-            float a = (a0 + (a1 - a0) * i / 28f) * MathF.PI / 180f;
+            float a = (a0 + (a1 - a0) * i / 28f) * Deg;
             v.Add(0.5f + rad * MathF.Cos(a));
             v.Add(0.5f + rad * MathF.Sin(a));
             if (i > 0) { e.Add(i - 1); e.Add(i); }
         }
         // Arrow head at the end of the arc.
-        float ahead = a1 * MathF.PI / 180f;
-        var tip = new System.Numerics.Vector2(0.5f + rad * MathF.Cos(ahead), 0.5f + rad * MathF.Sin(ahead));
-        var n = new System.Numerics.Vector2(MathF.Cos(ahead), MathF.Sin(ahead));            // outward
-        var y = new System.Numerics.Vector2(-MathF.Sin(ahead), MathF.Cos(ahead));           // along the arc
+        float ahead = a1 * Deg;
+        var tip = new Vector2(0.5f + rad * MathF.Cos(ahead), 0.5f + rad * MathF.Sin(ahead));
+        var n = new Vector2(MathF.Cos(ahead), MathF.Sin(ahead));            // outward
+        var y = new Vector2(-MathF.Sin(ahead), MathF.Cos(ahead));           // along the arc
         // The barb sits 0.2 along the arc past the tip, and p and m sit 0.15 outward and inward of
         // it, making a triangle.
         var barb = tip + y * 0.2f;
