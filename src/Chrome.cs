@@ -273,7 +273,7 @@ static class Chrome
         // The silhouette goes first so the icon, title and controls drawn after it sit above its
         // fill.
         BarShape(p, min, max, tRight, ctRight, s, level);
-        bool keptOutside = p.Under;
+        bool saved = p.Under;
         // Under is on while the bar's fill alpha is below 0.45, meaning level below about 0.32;
         // Icon and Control set Under themselves, so only the title text here uses this value.
         p.Under = BarBlack(level) < 0.45f;
@@ -285,9 +285,9 @@ static class Chrome
         // The width Text returns moves x past the title, followed by a 5s gap where the toggle
         // begins.
         x += p.Text(new Vector2(x, cy), title, Ink, 0.95f, TitleSize * s) + 5f * s;
-        Vector2 half_ = new Vector2(half, h * 0.5f);
+        Vector2 halfSize = new Vector2(half, h * 0.5f);
         // A spot one Pitch wide and the full bar height, centred at cx on the bar's middle line.
-        Spot At(float cx) => new Spot(new Vector2(cx, cy) - half_, new Vector2(cx, cy) + half_);
+        Spot At(float cx) => new Spot(new Vector2(cx, cy) - halfSize, new Vector2(cx, cy) + halfSize);
         // With no toggle this stays the default zero spot, and HasToggle false makes Tip ignore
         // it.
         Spot tgl = default;
@@ -310,7 +310,7 @@ static class Chrome
         // Fade receives level so its dial shows the window's current fill.
         Control(p, Ctl.Fade, fade.Mid, CtlSize * s, held == "fade" || fade.Has(mouse), level);
         // Returns Under to the value it had before Bar changed it.
-        p.Under = keptOutside;
+        p.Under = saved;
         return new BarSpots(new Spot(min, max), tgl, fade, scale, minimize, close, expanded is not null);
     }
 

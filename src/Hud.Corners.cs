@@ -68,7 +68,7 @@ internal sealed partial class Hud
 
         // Angular gap between rows: 9 px at this radius turned into radians, but never below the
         // fixed floor, so the rows stay apart on a very large rim.
-        var clear = MathF.Max(0.0418879f, 9f * _ts / r);
+        var clear = MathF.Max(2.4f * Deg, 9f * _ts / r);
         // Starting at minus one gap means n rows add up to n spans and n-1 gaps.
         var extent = -clear;
         var spans = new float[rows.Count];
@@ -79,8 +79,8 @@ internal sealed partial class Hud
             spans[i] = rows[i].Item1.Length == 0 ? Deg : _p.BentSpan(rows[i].Item1, r, size, 1.2f);
             extent += spans[i] + clear;
         }
-        // 1.1519173 rad is the 66-degree limit; a wider row drops to the straight layout below.
-        _bottomStraight = extent > 1.1519173f;
+        // 66 degrees is the limit; a wider row drops to the straight layout below.
+        _bottomStraight = extent > 66 * Deg;
         if (!_bottomStraight)
         {
             // The row is centred on PI/2 and walked toward smaller angles. For example, an extent
@@ -88,16 +88,16 @@ internal sealed partial class Hud
             var a = MathF.PI / 2 + extent / 2;
             for (var i = 0; i < rows.Count; i++)
             {
-                var (text, label, lockout, key, action) = rows[i];
+                var (text, lit, lockout, key, action) = rows[i];
                 // Each caption is centred in its own span, half a span past the running edge a.
                 var ang = a - spans[i] / 2;
                 if (text.Length == 0) _p.Line(OnRim(ang, r - 4 * _ts), OnRim(ang, r + 4 * _ts), Dim, 0.5f, 0f);
                 else
                 {
-                    _p.BentText(_c, r, ang, text, label ? Ink : Dim, lockout ? 0.35f : 1f, size, true, 1.2f);
+                    _p.BentText(_c, r, ang, text, lit ? Ink : Dim, lockout ? 0.35f : 1f, size, true, 1.2f);
                     // The highlight arc runs just outside the text and spans the row's whole
                     // angle, from a - span to a.
-                    if (label) _p.Arc(_c, r + 11 * _ts, a - spans[i], a, Ink, 1f);
+                    if (lit) _p.Arc(_c, r + 11 * _ts, a - spans[i], a, Ink, 1f);
                     if (!lockout && action != null)
                     {
                         var at = OnRim(ang, r);
@@ -122,13 +122,13 @@ internal sealed partial class Hud
             // The straight row sits just under the rim's lowest point, one pixel lower than the
             // bent row's radius.
             var y = _c.Y + _rs * 1.045f + 26f * _ts;
-            foreach (var (text, label, lockout, key, action) in rows)
+            foreach (var (text, lit, lockout, key, action) in rows)
             {
                 if (text.Length == 0) { _p.Line(new(x, y - 5 * _ts), new(x, y + 5 * _ts), Dim, 0.5f, 0f); x += 1 + 14f * _ts; continue; }
-                var w = _p.Text(new(x, y), text, label ? Ink : Dim, lockout ? 0.35f : 1f, size, 0f);
-                if (label) _p.Line(new(x, y + 11 * _ts), new(x + w, y + 11 * _ts), Ink, 1f, 0f);
+                var w = _p.Text(new(x, y), text, lit ? Ink : Dim, lockout ? 0.35f : 1f, size, 0f);
+                if (lit) _p.Line(new(x, y + 11 * _ts), new(x + w, y + 11 * _ts), Ink, 1f, 0f);
                 if (!lockout && action != null)
-                    _hits.Add(new Hit(key, new(x - 4, y - NavBarClear * _ts), new(x + w + 4, y + 11 * _ts), action));
+                    _hits.Add(new Hit(key, new(x - 4, y - 10 * _ts), new(x + w + 4, y + 11 * _ts), action));
                 x += w + 14f * _ts;
             }
         }
@@ -164,8 +164,6 @@ internal sealed partial class Hud
     private void CornersBody()
     {
         var rs = 21f * _ts;
-        // warp is never changed here, so it shifts the right-hand panels by zero.
-        var warp = 0f;
         var t = Universe.GetElapsedSeconds();
         _ts = _ts0 * Settings.PanelScale("tl");
         rs = 21f * _ts;
@@ -185,8 +183,8 @@ internal sealed partial class Hud
             var clock = string.Create(CultureInfo.InvariantCulture, $"{(missionTime ? "T+ " : "")}Y{(int) timeOfDay.Years} D{(int)timeOfDay.Days % 365:000} {(int) timeOfDay.Hours % 24:00}:{(int) timeOfDay.Minutes % 60:00}:{(int) timeOfDay.Seconds() % 60:00}");
             var at = _aTL;
             var end = at.X + _p.Text(at, clock, Ink, 1f, 12f * _ts, 0f);
-            var min = at - new Vector2(4, NavBarClear * _ts);
-            var max = new Vector2(end + 4, at.Y + NavBarClear * _ts);
+            var min = at - new Vector2(4, 10 * _ts);
+            var max = new Vector2(end + 4, at.Y + 10 * _ts);
             // Clicking the clock toggles between mission and universe time for the next frame.
             _hits.Add(new Hit("time:mode", min, max, () => Program.DisplayGameTime = !Program.DisplayGameTime));
             // The tooltip uses the same box as the hit, so it shows exactly where a click would
@@ -221,9 +219,9 @@ internal sealed partial class Hud
         if (Shown("tr"))
         {
             Plate("tr");
-            var rx = _aTR.X - warp;
+            var rx = _aTR.X;
             var ry = _aTR.Y;
-            var named = SpatialHud.Settings.NamesShown || ForceNames;
+            var named = Settings.NamesShown || ForceNames;
             // The NEXT header takes a row only when names are shown and there is at least one
             // event.
             if (named && _events.Count > 0) { _p.Text(new Vector2(rx, ry), "NEXT", Dim, 1f, 10.5f * _ts, 1f); ry += rs; }
@@ -278,7 +276,7 @@ internal sealed partial class Hud
         if (Shown("bl"))
         {
             Plate("bl");
-            var named = SpatialHud.Settings.CrewOpen || ForceNames;
+            var named = Settings.CrewOpen || ForceNames;
             var left = _aBL.X;
             var bx = left + MeterX * _ts;
             var len = MeterLen * _ts;
@@ -356,16 +354,16 @@ internal sealed partial class Hud
         if (Shown("br") && _stages.Count > 0)
         {
             Plate("br");
-            var named = SpatialHud.Settings.StagesOpen || ForceNames;
+            var named = Settings.StagesOpen || ForceNames;
             var size = 17f * _ts;
             var gap = 2f * _ts;
             // A stage with no icons still takes one slot. For example, 3 icons at scale 1 take
             // 3*17 + 2*2 = 55 px.
-            float groupWidth(Stage s) => MathF.Max(1, s.Icons.Count) * size + (MathF.Max(1, s.Icons.Count) - 1) * gap;
+            float StageWidth(Stage s) => MathF.Max(1, s.Icons.Count) * size + (MathF.Max(1, s.Icons.Count) - 1) * gap;
             var sep = 15f * _ts;
             // The strip is 260 px at scale, at most 30% of the screen wide.
             var bd = MathF.Min(260 * _ts, _w * 0.3f);
-            var panelRight = _aBR.X - warp;
+            var panelRight = _aBR.X;
             var mx = panelRight - bd;
             var cy = _aBR.Y - size / 2 - 1;
             // The current stage is the first one not yet activated; when every stage has fired,
@@ -383,14 +381,14 @@ internal sealed partial class Hud
             // back over the earlier stages finds where the first one starts.
             var topX = mx + 46 * _ts;
             for (var k = curAt - 1; k >= 0; k--)
-                topX -= groupWidth(_stages[k]) + sep;
+                topX -= StageWidth(_stages[k]) + sep;
             if (curAt > 0)
-                topX += anim01 * (groupWidth(_stages[curAt - 1]) + sep);
-            Stage? hoved = null;
+                topX += anim01 * (StageWidth(_stages[curAt - 1]) + sep);
+            Stage? hovered = null;
             for (var i = 0; i < _stages.Count; i++)
             {
                 var s = _stages[i];
-                var w = groupWidth(s);
+                var w = StageWidth(s);
                 var isCurrent = i == curAt;
                 // Spent stages are faint, later ones half bright; every stage fades
                 // out as it nears the strip's left edge or the panel's right.
@@ -422,11 +420,11 @@ internal sealed partial class Hud
                             _p.Line(new(px, py), new(px, py + sy * cs), Ink, opacity);
                         }
                     }
-                    if (named) _p.Text(new(topX + w / 2, cy - size / 2 - 14 * _ts), s.Number.ToString(CultureInfo.InvariantCulture), isCurrent ? Ink : Dim, opacity, NavBarClear * _ts, 0.5f);
+                    if (named) _p.Text(new(topX + w / 2, cy - size / 2 - 14 * _ts), s.Number.ToString(CultureInfo.InvariantCulture), isCurrent ? Ink : Dim, opacity, 10f * _ts, 0.5f);
                     // The hit box includes the separators on its outside, so the
                     // gaps between stages still count as the one you are over —
                     // otherwise the detail under it flickers empty at each seam.
-                    if (_mouse.X >= topX - sep / 2 && _mouse.X <= topX + w + sep / 2 && MathF.Abs(_mouse.Y - cy) <= size) hoved = s;
+                    if (_mouse.X >= topX - sep / 2 && _mouse.X <= topX + w + sep / 2 && MathF.Abs(_mouse.Y - cy) <= size) hovered = s;
                 }
                 // Advance past the stage and one separator, whether or not it was drawn.
                 topX += w + sep;
@@ -453,7 +451,7 @@ internal sealed partial class Hud
             {
                 // The stage under the cursor, or the current one. A finished vehicle
                 // has no current stage, so then it reads the last one.
-                var s = hoved ?? (curAt < _stages.Count ? _stages[curAt] : _stages[^1]);
+                var s = hovered ?? (curAt < _stages.Count ? _stages[curAt] : _stages[^1]);
                 StageDetail(s, panelRight, bqr.Y - 26 * _ts);
             }
         }
@@ -478,7 +476,7 @@ internal sealed partial class Hud
         Button(new(x, y), "RES", ResourceGroupsPanel.IsOpen, "stage:res", ResourceGroupsPanel.Toggle);
         y -= 24 * _ts;
         var w = _p.Text(new(xr, y), Speed(parts.PerformanceSequences.TotalDeltaV), Ink, 1f, 11.5f * _ts, 1f);
-        _p.Text(new(xr - w - 7 * _ts, y), "TOTAL dV", Dim, 1f, NavBarClear * _ts, 1f);
+        _p.Text(new(xr - w - 7 * _ts, y), "TOTAL dV", Dim, 1f, 10f * _ts, 1f);
         // With no matching performance entry, only the buttons and total dV are drawn.
         if (seqIdx < 0 || seqIdx >= perfs.Length) return;
         var perf = perfs[seqIdx];
@@ -486,11 +484,11 @@ internal sealed partial class Hud
         x = xr;
         // Each pair draws a right-aligned value, puts its label 4 px left of it, then moves x left
         // by the value width plus 10 px, then 96 px more.
-        void pair(string label, string value) { x -= 10 * _ts + _p.Text(new(x, y), value, Ink, size: 10.5f * _ts); _p.Text(new(x - 4 * _ts, y), label, Dim, size: 10.5f * _ts); x -= 96 * _ts; }
+        void Pair(string label, string value) { x -= 10 * _ts + _p.Text(new(x, y), value, Ink, size: 10.5f * _ts); _p.Text(new(x - 4 * _ts, y), label, Dim, size: 10.5f * _ts); x -= 96 * _ts; }
         // ISP and TWR are listed only when above zero; dV is always listed.
-        if (perf.Isp > 0) pair("ISP", perf.Isp.ToString("F0", CultureInfo.InvariantCulture) + " s");
-        if (perf.Twr > 0) pair("TWR", perf.Twr.ToString("F2", CultureInfo.InvariantCulture));
-        pair("dV", Speed(perf.DeltaV));
+        if (perf.Isp > 0) Pair("ISP", perf.Isp.ToString("F0", CultureInfo.InvariantCulture) + " s");
+        if (perf.Twr > 0) Pair("TWR", perf.Twr.ToString("F2", CultureInfo.InvariantCulture));
+        Pair("dV", Speed(perf.DeltaV));
         y -= 24 * _ts;
         var seq = seqs[seqIdx];
         var atm = seq.Environment == PerformanceEnvironment.Atmospheric;

@@ -247,9 +247,8 @@ internal sealed partial class Hud
             return;
         _panelsListed = true;
         // This array order is the order this HUD's cells appear within their rank in the menu.
-        foreach (string k in new[] { "nav", "top", "tl", "tr", "bl", "br", "orb", "fly" })
+        foreach (string key in new[] { "nav", "top", "tl", "tr", "bl", "br", "orb", "fly" })
         {
-            string key = k;
             // The menu reads state and alert through these callbacks on every draw, and sets state
             // through SetState, so menu clicks are saved and logged like bar clicks.
             PanelMenu.Register("spatialhud:" + key, PanelInfo[key].Label,
@@ -264,14 +263,14 @@ internal sealed partial class Hud
     {
         // The chrome scale is the base text scale times the panel's own scale.
         float s = _ts0 * Settings.PanelScale(key);
-        (string name, string Label) = PanelInfo[key];
+        (string name, string label) = PanelInfo[key];
         // tog is null for panels without an extra view, and its HasValue decides whether the bar
         // reserves room for a toggle.
         bool? tog = key == "br" ? Settings.StagesOpen : key == "bl" ? Settings.CrewOpen : null;
-        Vector2 mn = (boxMin - pad), mx = (boxMax + pad);
+        Vector2 mn = boxMin - pad, mx = boxMax + pad;
         // A bar wider than the box widens it: right-edge panels grow left, the top panel both
         // ways, the rest right.
-        float shove = Math.Max(0f, Chrome.BarMinWidth(_p, Label, tog.HasValue, s) - (mx.X - mn.X));
+        float shove = Math.Max(0f, Chrome.BarMinWidth(_p, label, tog.HasValue, s) - (mx.X - mn.X));
         // Example: if the bar needs 180 px and the padded box is 150 px, shove is 30. The "tr" and
         // "br" panels move their left edge 30 px left, "top" grows 15 px each way, and the rest
         // extend 30 px right.
@@ -298,7 +297,7 @@ internal sealed partial class Hud
         anchor.Y = Math.Max(anchor.Y, MathF.Round(_vpMin.Y + _top));
         // dragMode tells Chrome.Bar which of this panel's handles is being dragged.
         string dragMode = _dragId == "btn:fade:" + key ? "fade" : _dragId == "btn:scale:" + key ? "scale" : null;
-        Chrome.BarSpots spots = Chrome.Bar(_p, anchor, mx.X - mn.X, s, name, Label, tog, backing, _mouse,
+        Chrome.BarSpots spots = Chrome.Bar(_p, anchor, mx.X - mn.X, s, name, label, tog, backing, _mouse,
             dragMode);
         // The move handle stores the anchor plus the drag delta as a fraction of the viewport.
         // Example: anchor (400, 300), viewport origin 0, 1600×900, delta (10, 0) gives (0.25625,
@@ -360,7 +359,7 @@ internal sealed partial class Hud
             Vector2 corner = AnchorOf(key);
             // Before the panel has ever been framed, the tab is offset from its anchor toward the
             // corner the panel grows from.
-            Vector2 gap = new Vector2(NavBarClear, 7f) * _ts0;
+            Vector2 gap = new Vector2(10f, 7f) * _ts0;
             dot = key switch { "tr" => corner + new Vector2(gap.X - d, -gap.Y - d), "bl" => corner + new Vector2(-gap.X, -d), "br" => corner + new Vector2(gap.X - d, -d), "top" => corner + new Vector2(-d * 0.5f, 0f), _ => corner + new Vector2(-gap.X, -gap.Y - d) };
         }
         // The tab is kept 2 px inside the viewport and below the usable top.
@@ -437,8 +436,8 @@ internal sealed partial class Hud
                     }
                 }
         // The strip reaches left from the button by one cell width per entry plus a gap of
-        // NavBarClear × ts.
-        Chrome.Spot strip = new(new Vector2(button.Min.X - list.Count * adv - NavBarClear * ts, button.Min.Y), end);
+        // 10 px × ts.
+        Chrome.Spot strip = new(new Vector2(button.Min.X - list.Count * adv - 10f * ts, button.Min.Y), end);
         bool shown = Settings.MenuBar || ForceNames;
         _menuShown = shown;
         // The worst alert among panels that are not open, shown on the folded button.
@@ -512,10 +511,8 @@ internal sealed partial class Hud
                     _p.Line(new Vector2(mid.X - 7f * ts, mark), new Vector2(mid.X + 7f * ts, mark), Ink, 1f);
                 else if (state == 1)
                     _p.RectFilled(new Vector2(mid.X - 1.5f * ts, mark - 1.5f * ts), new Vector2(mid.X + 1.5f * ts, mark + 1.5f * ts), Ink, 1f);
-                // now holds this frame's state. A click closes an open panel and opens a minimized
-                // or closed one.
-                int now = state;
-                _hits.Add(new Hit("menu:panel:" + entry.Id, cell.Min, cell.Max, () => entry.Set(now == 0 ? 2 : 0), MoveMenu, true));
+                // A click closes a panel open this frame and opens a minimized or closed one.
+                _hits.Add(new Hit("menu:panel:" + entry.Id, cell.Min, cell.Max, () => entry.Set(state == 0 ? 2 : 0), MoveMenu, true));
                 if (cellHot && _dragId == null)
                     _tip = entry.Name;
             }
@@ -606,10 +603,8 @@ internal sealed partial class Hud
     {
         float s = _ts0 * NavBarSize;
         // _p.Under is saved here and restored at the end.
-        bool left = _p.Under;
-        (Vector2 Plug, float Dir) plug = fromLeft(9f * s);
-        Vector2 ballP = plug.Plug;
-        float ballD = plug.Dir;
+        bool under = _p.Under;
+        (Vector2 ballP, float ballD) = fromLeft(9f * s);
         Chrome.Icon(_p, "navball", ballP, 10.5f * s, Ink, 1f, ballD);
         Vector2 hb = new Vector2(6.25f, 7f) * s;
         (Chrome.Ctl Ctl, string Id, string Tip, Action Act, Action<Vector2> Drag)[] controls =
@@ -621,9 +616,7 @@ internal sealed partial class Hud
         };
         foreach ((Chrome.Ctl Ctl, string Id, string Tip, Action Act, Action<Vector2> Drag) control in controls)
         {
-            (Vector2 Plug, float Dir) fp = fromRight((8.5f + 12.5f * Array.IndexOf(controls, control)) * s);
-            Vector2 fb = fp.Plug;
-            float fd = fp.Dir;
+            (Vector2 fb, float fd) = fromRight((8.5f + 12.5f * Array.IndexOf(controls, control)) * s);
             Chrome.Spot r = new(fb - hb, fb + hb);
             // A control stays highlighted while it is dragged, even with the mouse off it;
             // otherwise it is highlighted only on hover when nothing is dragged.
@@ -635,6 +628,6 @@ internal sealed partial class Hud
             if (hot && _dragId == null)
                 _tip = control.Tip;
         }
-        _p.Under = left;
+        _p.Under = under;
     }
 }
