@@ -78,7 +78,7 @@ internal static class Alerts
         P.Begin(ImGui.GetForegroundDrawList(default));
         var tone = Tone(colorRgb);
         var u = text.ToUpperInvariant();
-        var size_ = P.TextWidth(u, 12 * s);
+        var width = P.TextWidth(u, 12 * s);
 
         var px = 12 * s * P.TextScale;
         // PushDown is in unscaled pixels, added after cursorY has been scaled; Floor, a screen y
@@ -89,14 +89,14 @@ internal static class Alerts
         P.Text(center, u, tone, alpha, 12 * s, 0.5f);
         // Each hairline is 34*s long and starts 10*s clear of the text's edge, at 0.7 of the
         // text's alpha.
-        P.Line(center + new Vector2(-size_ * 0.5f - side - lineLen, 0), center + new Vector2(-size_ * 0.5f - side, 0),
+        P.Line(center + new Vector2(-width * 0.5f - side - lineLen, 0), center + new Vector2(-width * 0.5f - side, 0),
             tone, alpha * 0.7f, 0);
-        P.Line(center + new Vector2(size_ * 0.5f + side, 0), center + new Vector2(size_ * 0.5f + side + lineLen, 0),
+        P.Line(center + new Vector2(width * 0.5f + side, 0), center + new Vector2(width * 0.5f + side + lineLen, 0),
             tone, alpha * 0.7f, 0);
         // Top-left corner and size of the text box, handed back to the game's caller in place of
         // its own measurement.
-        pos = new float2(center.X - size_ * 0.5f, center.Y - px * 0.5f);
-        size = new float2(size_, px);
+        pos = new float2(center.X - width * 0.5f, center.Y - px * 0.5f);
+        size = new float2(width, px);
     }
 
     /// <summary>A crew event's alert level: 2 at AutoThrow, 1 past Clear, else 0.</summary>
@@ -178,13 +178,12 @@ internal static class Alerts
         // The return row is added only for a vessel that is not disposed, below the event rows.
         if (back is { IsDisposed: false })
         {
-            var back_ = back;
-            var label = "BACK TO " + (back_ is KSA.KittenEva ? back_.Id + " (EVA)" : back_.Id).ToUpperInvariant();
+            var label = "BACK TO " + (back is KSA.KittenEva ? back.Id + " (EVA)" : back.Id).ToUpperInvariant();
             var w = P.TextWidth(label, 9.5f * s);
             P.Text(new Vector2(x + 5 * s, y), label, Ink, 0.85f, 9.5f * s);
             P.Rect(new Vector2(x, y - lineH * 0.45f), new Vector2(x + w + 10 * s, y + lineH * 0.45f), Ink, 0.6f);
             lines.Add((new Vector2(x, y - lineH * 0.5f), new Vector2(x + w + 10 * s, y + lineH * 0.5f),
-                () => KSA.Universe.FollowInHoveredViewport(back_)));
+                () => KSA.Universe.FollowInHoveredViewport(back)));
             y += lineH;
         }
         if (lines.Count == 0) return;
@@ -197,32 +196,26 @@ internal static class Alerts
 
         // An invisible window over the rows, one invisible button per row.
         var size = _crewMax - _crewMin;
-        var box = new float2(_crewMin.X, _crewMin.Y);
-        ImGui.SetNextWindowPos(box, ImGuiCond.Always);
-        var wsz = new float2(size.X, size.Y);
-        ImGui.SetNextWindowSize(wsz, ImGuiCond.Always);
+        ImGui.SetNextWindowPos(new float2(_crewMin.X, _crewMin.Y), ImGuiCond.Always);
+        ImGui.SetNextWindowSize(new float2(size.X, size.Y), ImGuiCond.Always);
         ImGui.SetNextWindowViewport(vp.ID);
-        var z2 = new float2(0, 0);
-        ImGui.PushStyleVar(ImGuiStyleVar.WindowPadding, z2);
+        ImGui.PushStyleVar(ImGuiStyleVar.WindowPadding, new float2(0, 0));
         ImGui.PushStyleVar(ImGuiStyleVar.WindowBorderSize, 0);
-        var one = new float2(1, 1);
         // A minimum size of 1 lets the window shrink exactly to small row boxes. The three pushes
         // are matched by PopStyleVar(3) below.
-        ImGui.PushStyleVar(ImGuiStyleVar.WindowMinSize, one);
+        ImGui.PushStyleVar(ImGuiStyleVar.WindowMinSize, new float2(1, 1));
         if (ImGui.Begin("##SpatialHudCrewClock", ImGuiWindowFlags.NoDecoration | ImGuiWindowFlags.NoMove
             | ImGuiWindowFlags.NoScrollWithMouse | ImGuiWindowFlags.NoBackground | ImGuiWindowFlags.NoSavedSettings
             | ImGuiWindowFlags.NoNav | ImGuiWindowFlags.NoFocusOnAppearing | ImGuiWindowFlags.NoDocking))
         {
             for (var i = 0; i < lines.Count; i++)
             {
-                var topLeft = new float2(lines[i].A.X, lines[i].A.Y);
-                ImGui.SetCursorScreenPos(topLeft);
+                ImGui.SetCursorScreenPos(new float2(lines[i].A.X, lines[i].A.Y));
                 var bounds = lines[i].B - lines[i].A;
                 ImString id = $"##crew{i}";
                 // Each side is held to at least 1, since ImGui's invisible button needs a nonzero
                 // size.
-                var boundsSz = new float2(System.MathF.Max(1, bounds.X), System.MathF.Max(1, bounds.Y));
-                if (ImGui.InvisibleButton(id, boundsSz))
+                if (ImGui.InvisibleButton(id, new float2(System.MathF.Max(1, bounds.X), System.MathF.Max(1, bounds.Y))))
                     lines[i].Click();
                 if (ImGui.IsItemHovered())
                     ImGui.SetMouseCursor(ImGuiMouseCursor.Hand);
@@ -237,7 +230,7 @@ internal static class Alerts
     /// Reused across frames and cleared at the start of each DrawCrew, so it holds only the current
     /// frame's events.
     /// </summary>
-    private static readonly System.Collections.Generic.List<KSA.CrewEvent> Events = [];
+    private static readonly List<KSA.CrewEvent> Events = [];
 
     private static string Line(in KSA.CrewEvent e)
     {

@@ -252,7 +252,7 @@ internal sealed partial class Hud
             // The menu reads state and alert through these callbacks on every draw, and sets state
             // through SetState, so menu clicks are saved and logged like bar clicks.
             PanelMenu.Register("spatialhud:" + key, PanelInfo[key].Label,
-                PanelInfo[key].Name, () => Settings.StateOf(key), s => SetState(key, s), () => AlertOf(key));
+                PanelInfo[key].Icon, () => Settings.StateOf(key), s => SetState(key, s), () => AlertOf(key));
         }
     }
 
@@ -263,7 +263,7 @@ internal sealed partial class Hud
     {
         // The chrome scale is the base text scale times the panel's own scale.
         float s = _ts0 * Settings.PanelScale(key);
-        (string name, string label) = PanelInfo[key];
+        (string icon, string label) = PanelInfo[key];
         // tog is null for panels without an extra view, and its HasValue decides whether the bar
         // reserves room for a toggle.
         bool? tog = key == "br" ? Settings.StagesOpen : key == "bl" ? Settings.CrewOpen : null;
@@ -297,7 +297,7 @@ internal sealed partial class Hud
         anchor.Y = Math.Max(anchor.Y, MathF.Round(_vpMin.Y + _top));
         // dragMode tells Chrome.Bar which of this panel's handles is being dragged.
         string dragMode = _dragId == "btn:fade:" + key ? "fade" : _dragId == "btn:scale:" + key ? "scale" : null;
-        Chrome.BarSpots spots = Chrome.Bar(_p, anchor, mx.X - mn.X, s, name, label, tog, backing, _mouse,
+        Chrome.BarSpots spots = Chrome.Bar(_p, anchor, mx.X - mn.X, s, icon, label, tog, backing, _mouse,
             dragMode);
         // The move handle stores the anchor plus the drag delta as a fraction of the viewport.
         // Example: anchor (400, 300), viewport origin 0, 1600×900, delta (10, 0) gives (0.25625,
@@ -365,7 +365,7 @@ internal sealed partial class Hud
         // The tab is kept 2 px inside the viewport and below the usable top.
         dot = Vector2.Clamp(dot, _vpMin + new Vector2(2f, _top + 2f), _vpMax - new Vector2(d + 2f));
         dot = new Vector2(MathF.Round(dot.X), MathF.Round(dot.Y));
-        Chrome.Spot spot = Chrome.Mini(_p, dot, s, PanelInfo[key].Name, AlertOf(key), Settings.BackingOf(key), _mouse);
+        Chrome.Spot spot = Chrome.Mini(_p, dot, s, PanelInfo[key].Icon, AlertOf(key), Settings.BackingOf(key), _mouse);
         // Clicking the tab sets state 0, which reopens the panel.
         _hits.Add(new Hit("bar:open:" + key, spot.Min, spot.Max, () => SetState(key, 0), null, false));
         if (spot.Has(_mouse))

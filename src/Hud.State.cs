@@ -361,9 +361,9 @@ internal sealed partial class Hud
         PastelTeal = new(159, 220, 220), PastelRose = new(240, 182, 208);
 
     /// <summary>
-    /// Maps panel keys to a kind and a caption with ordinal matching.
+    /// Maps panel keys to an icon and a caption with ordinal matching.
     /// </summary>
-    static readonly Dictionary<string, (string Name, string Label)> PanelInfo = new(StringComparer.Ordinal)
+    static readonly Dictionary<string, (string Icon, string Label)> PanelInfo = new(StringComparer.Ordinal)
     {
         ["nav"] = ("navball", "NAVBALL"), ["top"] = ("strip", "AIR DATA"),
         ["tl"] = ("time", "TIME"), ["tr"] = ("events", "EVENTS"),

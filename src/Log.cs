@@ -19,8 +19,7 @@ internal static class Log
 
 	static Log()
 	{
-		string docs = KSA.Constants.DocumentsFolderPath;
-		UserDir = Path.Combine(docs);
+		UserDir = KSA.Constants.DocumentsFolderPath;
 		FilePath = Path.Combine(UserDir, "logs", "SpatialHud.log");
 	}
 

@@ -170,7 +170,7 @@ internal static class Settings
         MenuBar = true;
         NavRadius = 160;
         NavBacking = 0.55f;
-        TopBacking = CrewBacking = 0.35f;
+        TopBacking = CrewBacking = DefaultBacking;
         CraftScale = 1f;
     }
 
