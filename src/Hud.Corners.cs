@@ -241,7 +241,7 @@ internal sealed partial class Hud
                 {
                     // Clicking the event auto-warp is already heading for sets StopWarp, so the
                     // same control both starts and stops the warp.
-                    KSA.InputEvents.AutoWarpBuffer.Add(new() { StopWarp = Universe.IsAutoWarpActive && Universe.AutoWarpTime == at, WarpToTime = at });
+                    InputEvents.AutoWarpBuffer.Add(new() { StopWarp = Universe.IsAutoWarpActive && Universe.AutoWarpTime == at, WarpToTime = at });
                 };
                 // Only events more than a minute out, and not while landed.
                 var canWarp = dur > 60 && _v.Props.Situation != Situation.Landed;
@@ -432,7 +432,7 @@ internal sealed partial class Hud
 
             // Staging is queued as a key-release Stage input for this vehicle; the strip and the
             // STAGE button share this action.
-            Action stage = () => KSA.InputEvents.VehicleInputBuffer.Add(new()
+            Action stage = () => InputEvents.VehicleInputBuffer.Add(new()
             { Vehicle = _v, Action = InputAction.Stage, KeyAction = GlfwKeyAction.Release });
 
             var bqr = new Vector2(panelRight, cy - size / 2 - 38 * _ts);

@@ -50,7 +50,6 @@ internal sealed partial class Hud
     // ---- the navball ----
     private readonly List<(Vector2[] pts, Vector2 box0, Vector2 box1)> _mask = [];
 
-    // ---- cloud height ----
     string _zone = "";
 
     // ---- fuel ----

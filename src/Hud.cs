@@ -43,7 +43,7 @@ internal sealed partial class Hud
     public bool SettingsOpen;
     public bool ForceNames;
     // Per-frame state.
-    KSA.Vehicle _v;
+    Vehicle _v;
     Vector2 _vpMin, _vpMax;
     Vector2 _c, _sR, _sU; // sR / sU: screen directions of the sphere's right and up axes
     Vector2 _mouse;
@@ -98,7 +98,7 @@ internal sealed partial class Hud
     const float MeterLen = 203, MeterGY = 76, MeterRadY = 29;
 
     int _crewSel;
-    KSA.KittenRosterEntryData _seatPick;
+    KittenRosterEntryData _seatPick;
     string _tip;
     bool _menuShown;
     bool _panelsListed;
@@ -237,11 +237,11 @@ internal sealed partial class Hud
         // second.
         _clock += Math.Clamp(dt, 0, 0.25);
         _dt = (float)Math.Clamp(dt, 0, 0.25);
-        var v = KSA.Program.ControlledVehicle;
+        var v = Program.ControlledVehicle;
         // The lists are cleared before these early returns, so a skipped frame leaves no stale
         // hits or marks behind.
-        if (v == null || v.IsDisposed || KSA.Program.Editor != null) return;
-        var vp = KSA.Program.MainViewport;
+        if (v == null || v.IsDisposed || Program.Editor != null) return;
+        var vp = Program.MainViewport;
         if (vp == null) return;
         var cam = vp.GetCamera();
         if (cam == null) return;
@@ -289,7 +289,7 @@ internal sealed partial class Hud
             {
                 _sinceSlow = 0;
                 Guard("gather", Gather);
-                Guard("crew alert", () => _crewAlert = CrewAlert());
+                Guard("crew alert", UpdateCrewAlert);
             }
             // Cleared so that anything drawn before the first Plate is not counted into a panel
             // box.
@@ -387,7 +387,7 @@ internal sealed partial class Hud
         {
             draw();
         }
-        catch (System.Exception ex)
+        catch (Exception ex)
         {
             Log.ErrorOnce(what, ex);
         }
